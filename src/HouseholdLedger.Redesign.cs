@@ -38,7 +38,7 @@ namespace HouseholdLedger {
     public static void Fill(LedgerStore store){
       // Payment names are chosen by i modulo the payment count, so the store needs at least one
       // payment method or the modulo throws.
-      var now=DateTime.Today;var d=store.Data;
+      var now=DateTime.Today;var d=store.Data;int first=d.Expenses.Count;
       string[] cats={"食費","消耗品","外食","光熱費","遊ぶお金","交通費","衣服・美容","通信費"};
       string[] merchants={"みどりスーパー","くらし薬局","喫茶ひだまり","電気・ガス","映画館","駅の券売機","衣料品店","通信会社"};
       string[] contents={"夕食の食材","洗剤とシャンプー","ランチ","電気とガスの料金","映画とおやつ","電車代","秋のシャツ","携帯電話の料金"};
@@ -48,7 +48,7 @@ namespace HouseholdLedger {
         // samples share today's date.
         d.Expenses.Add(new Expense{Id=Guid.NewGuid().ToString("N"),Date=new DateTime(now.Year,now.Month,Math.Max(1,Math.Min(now.Day,3+i*2))).ToString("yyyy-MM-dd"),Amount=amounts[i],Category=cats[i],Merchant=merchants[i],Content=contents[i],Payment=d.Payments[i%d.Payments.Count].Name,Note="動作確認用のサンプル",UpdatedAt=DateTime.UtcNow.ToString("o")});
       }
-      d.Expenses[0].SecondaryPayment="ポイント";d.Expenses[0].SecondaryAmount=480;
+      d.Expenses[first].SecondaryPayment="ポイント";d.Expenses[first].SecondaryAmount=480;
       // Previous-month amounts alternate between 80% and 120% of the current ones, so the
       // comparison shows both rises and falls. For example, 2480 becomes 1984 and 1560 becomes
       // 1872.

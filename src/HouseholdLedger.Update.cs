@@ -91,9 +91,9 @@ namespace HouseholdLedger {
       // anything that resolves outside root.
       if(!Files.Contains(relative,StringComparer.Ordinal)&&relative!="release.json")throw new InvalidDataException("配布物の一覧にないパスです。");
       string full=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));
-      // The appended backslash stops a sibling folder such as root2 from matching root as a
+      // The appended separator stops a sibling folder such as root2 from matching root as a
       // prefix.
-      string prefix=Path.GetFullPath(root).TrimEnd('\\')+"\\";
+      string prefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
       if(!full.StartsWith(prefix,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("配布先のパスを確認してください。");
       return full;
     }
@@ -150,8 +150,8 @@ namespace HouseholdLedger {
     public static string StateRoot(string root){
       // C:\Apps\Ledger\ and c:\apps\ledger both hash as C:\APPS\LEDGER, so they share one state
       // folder inside C:\Apps, named .ccl-u- followed by 12 hex digits.
-      string key=Hash(Encoding.UTF8.GetBytes(Path.GetFullPath(root).TrimEnd('\\').ToUpperInvariant())).Substring(0,12);
-      return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(root).TrimEnd('\\')),".ccl-u-"+key);
+      string key=Hash(Encoding.UTF8.GetBytes(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant())).Substring(0,12);
+      return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)),".ccl-u-"+key);
     }
     public static void Log(string root,string action,string from,string to,string result,string detail=""){
       string dir=StateRoot(root);Directory.CreateDirectory(dir);

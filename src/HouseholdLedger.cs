@@ -24,13 +24,6 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
 using System.IO.Compression;
-using W = global::Windows;
-using Wf = global::Windows.Foundation;
-using Windows.Media.Ocr;
-using Windows.Media.Capture;
-using Windows.Graphics.Imaging;
-using Windows.Globalization;
-using Windows.Storage;
 
 namespace HouseholdLedger
 {

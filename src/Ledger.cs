@@ -17,10 +17,6 @@ using System.Net.Http;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Windows.Media.Ocr;
-using Windows.Graphics.Imaging;
-using Windows.Storage;
-using Windows.Storage.Streams;
 namespace HouseholdLedger
 {
     public static class HistoricalComparison
@@ -146,7 +142,7 @@ namespace HouseholdLedger
         public static void ScaleGrid(DataGridView grid)
         {
             // Sizes scale with Theme.UiScale.
-            var body=new Font("Yu Gothic UI",10F*Theme.UiScale),head=new Font("Yu Gothic UI",10F*Theme.UiScale,FontStyle.Bold);
+            Font body=new Font("Yu Gothic UI",10F*Theme.UiScale),head=new Font("Yu Gothic UI",10F*Theme.UiScale,FontStyle.Bold);
             grid.DefaultCellStyle.Font=body;grid.ColumnHeadersDefaultCellStyle.Font=head;
             grid.RowTemplate.Height=(int)(38*Theme.UiScale);grid.ColumnHeadersHeight=(int)(38*Theme.UiScale);
             // The grid does not own these fonts, so they are disposed together with it.

@@ -171,8 +171,10 @@ namespace HouseholdLedger
         {
             Folder = System.IO.Path.GetFullPath(folder);
             System.IO.Directory.CreateDirectory(Folder);
-            try { dataLock = new System.IO.FileStream(System.IO.Path.Combine(Folder, ".使用中"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None); }
-            catch (System.IO.IOException) { throw new InvalidOperationException("この家計簿は、すでに開かれています。先に開いている画面を確認してください。"); }
+            // Lock also holds the marker against other processes where FileShare is kept only
+            // inside one process, as under Mono.
+            try { dataLock = new System.IO.FileStream(System.IO.Path.Combine(Folder, ".使用中"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None); dataLock.Lock(0, 1); }
+            catch (System.IO.IOException) { Dispose(); throw new InvalidOperationException("この家計簿は、すでに開かれています。先に開いている画面を確認してください。"); }
             try
             {
                 BackupService.RecoverRestore(Folder);

@@ -2,8 +2,8 @@
  * Restores entry input saved before an update, reports the updated app's health, and runs the main
  * window's handlers for updates, help tips, closing and AI category suggestions. At startup a
  * saved draft in the store folder is copied into the entry controls with `loading` set, and the
- * file is then deleted. When started for a health check, the form writes a health report and polls
- * a marker file, then either closes or rolls back. `dirty`, which the draft restore sets, is what
+ * file is then deleted. When started for a health check, the form writes a health report and waits
+ * for the updater's result, then either carries on or closes. `dirty`, which the draft restore sets, is what
  * the closing handler checks before it asks for confirmation.
  */
 using System;
@@ -67,22 +67,17 @@ public sealed partial class MainForm : Form
         Enabled = false;
         // The health report is written atomically and includes the job token and this process id.
         ReleaseProtocol.Atomic(Path.Combine(job.JobFolder, "health.json"), UpdateJson.Write(new HealthReport { Version = "1.3.0", Product = "household-ledger", Edition = "serial-free", Token = job.Token, Pid = Process.GetCurrentProcess().Id, Shown = true }));
-        var began = DateTime.UtcNow;
-        var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        // The timer ticks every 300 ms. When the marker can no longer be loaded, the health file
-        // is deleted and the form closes. If the marker is still present after 20 seconds (about
-        // 66 ticks) and a rollback script exists, the form rolls back, ignores any rollback
-        // failure, and closes.
-        timer.Tick += (_,_) => { var live = UpdateMarker.Loads(job.MarkerPath); if (live == null) { File.Delete(job.HealthPath); timer.Stop(); Close(); } else if (DateTime.UtcNow-began>TimeSpan.FromSeconds(20) && File.Exists(job.RollbackScriptPath)) { timer.Stop(); try { UpdateTransaction.Rollback(job); } catch { } Close(); } };
-        timer.Start();
+        // The updater answers with result.json: the form stays disabled until WaitForHelper reads
+        // it, then re-enables itself on success or closes.
+        _ = WaitForHelper(job, null, null, false);
     }
     private void ConnectUpdates()
     {
         // A serialized snapshot of the update-related inputs is taken here and kept as the
         // baseline.
         updateInputBaseline = UpdateJson.Write(CaptureUpdateInputs());
-        // The automatic check on first show passes true, while the Check button passes false.
-        Shown += async (_,_) => await CheckUpdate(true);
+        // On first show StartUpdateUi restores saved input, reports health or checks for updates.
+        Shown += (_,_) => StartUpdateUi();
     }
     private async void Check_Click(object? sender, EventArgs e) => await CheckUpdate(false);
     private async void Install_Click(object? sender, EventArgs e)

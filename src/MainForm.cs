@@ -12,8 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Windows.Storage;
-using Windows.Storage.Streams;
 
 namespace HouseholdLedger
 {
@@ -32,7 +30,7 @@ namespace HouseholdLedger
         private Label editTitle, status, entryMessage, suggestionHint, aiState;
         private FlowLayoutPanel suggestions;
         private Button saveEntry, aiButton, historicalMatches;
-        private readonly Timer historyTimer;
+        private readonly Timer historyTimer = new Timer { Interval = 400 };
         /// <summary>
         /// Id of the record being edited in the entry form; the code shown never reads or writes
         /// it.
@@ -91,7 +89,7 @@ namespace HouseholdLedger
         private readonly Dictionary<Control, Color[]> displayColors = new Dictionary<Control, Color[]>();
         private readonly Dictionary<TableLayoutPanel, float[][]> displayTables = new Dictionary<TableLayoutPanel, float[][]>();
         private readonly List<Font> scaledFonts = new List<Font>();
-        private float previousScale = 1000f;
+        private float previousScale = 1f;
         private bool displayReady;
         private bool fittingEntry;
 

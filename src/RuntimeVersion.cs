@@ -19,13 +19,13 @@ namespace HouseholdLedger
         private static string DefaultRoot()
         {
             // For an executable in C:\Ledger\program\, the root becomes C:\Ledger.
-            string p=AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');return Path.GetFileName(p)=="program"?Path.GetDirectoryName(p):p;
+            string p=AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);return Path.GetFileName(p)=="program"?Path.GetDirectoryName(p):p;
         }
         public static void Initialize(string[] args)
         {
             // Each flag reads the following argument, so a flag given last with no value is
             // ignored.
-            for(int i=0;i<args.Length-1;i++){if(args[i]=="--app-root")Root=Path.GetFullPath(args[i+1]).TrimEnd('\\');if(args[i]=="--health-job")HealthJob=Path.GetFullPath(args[i+1]);}
+            for(int i=0;i<args.Length-1;i++){if(args[i]=="--app-root")Root=Path.GetFullPath(args[i+1]).TrimEnd(Path.DirectorySeparatorChar);if(args[i]=="--health-job")HealthJob=Path.GetFullPath(args[i+1]);}
         }
         public static bool Packaged{get{return File.Exists(Path.Combine(Root,"release.json"));}}
         public static void ValidateStartup()

@@ -40,10 +40,10 @@ namespace HouseholdLedger
         /// </summary>
         public static void Validate(UpdateJob job)
         {
-            if(job==null||String.IsNullOrWhiteSpace(job.Root)||!Path.IsPathRooted(job.Root)||String.IsNullOrEmpty(Path.GetFileName(job.Root.TrimEnd('\\'))))throw new InvalidDataException("更新先が不正です。");
+            if(job==null||String.IsNullOrWhiteSpace(job.Root)||!Path.IsPathRooted(job.Root)||String.IsNullOrEmpty(Path.GetFileName(job.Root.TrimEnd(Path.DirectorySeparatorChar))))throw new InvalidDataException("更新先が不正です。");
             string state=ReleaseProtocol.StateRoot(job.Root)+Path.DirectorySeparatorChar;
             foreach(string p in new[]{job.Stage,job.Previous,job.JobFolder})
-                if(String.IsNullOrWhiteSpace(p)||!Path.GetFullPath(p).StartsWith(state,StringComparison.OrdinalIgnoreCase)||Path.GetDirectoryName(Path.GetFullPath(p))!=state.TrimEnd('\\'))
+                if(String.IsNullOrWhiteSpace(p)||!Path.GetFullPath(p).StartsWith(state,StringComparison.OrdinalIgnoreCase)||Path.GetDirectoryName(Path.GetFullPath(p))!=state.TrimEnd(Path.DirectorySeparatorChar))
                     throw new InvalidDataException("更新の準備・復旧先が不正です。");
             if(job.Stage==job.Previous||job.Stage==job.JobFolder||job.Previous==job.JobFolder||String.IsNullOrWhiteSpace(job.DataFolder)||!Path.IsPathRooted(job.DataFolder)||job.Token==null||job.Token.Length!=32)throw new InvalidDataException("更新指示を確認してください。");
             if(!Directory.Exists(job.Root)||(File.GetAttributes(job.Root)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("通常の設置先から更新してください。");
