@@ -61,12 +61,14 @@ public sealed class Ui : IDisposable
         foreach (Control c in root.Controls) { if (c is T t) yield return t; foreach (var inner in All<T>(c)) yield return inner; }
     }
     public static T Named<T>(Control root, string name) where T : Control => All<T>(root).First(c => c.AccessibleName == name || c.Text == name);
-    public static void Click(Control root, string text) { Named<Button>(root, text).PerformClick(); Pump(); }
+    /// <summary>Brings the control's pages to the front, as a user does before using it.</summary>
+    public static T Show<T>(T control) where T : Control { for (Control c = control; c != null; c = c.Parent) if (c is TabPage page && page.Parent is TabControl pages) pages.SelectedTab = page; Pump(); return control; }
+    public static void Click(Control root, string text) { Show(Named<Button>(root, text)).PerformClick(); Pump(); }
     public static void Choose(ComboBox c, string item) { c.SelectedItem = item; Assert(c.SelectedItem as string == item || Convert.ToString(c.SelectedItem) == item, "no item " + item); Pump(); }
     public static void Type(Control root, string name, string text) { Named<TextBox>(root, name).Text = text; Pump(); }
     public void Click(string text) => Click(Form, text);
     public void Type(string name, string text) => Type(Form, name, text);
-    public void Tab(string page) { var pages = All<ButtonPages>(Form).First(p => p.TabPages.Cast<TabPage>().Any(t => t.Text == page)); pages.SelectedTab = pages.TabPages.Cast<TabPage>().First(t => t.Text == page); Pump(); }
+    public void Tab(string page) => Show(All<TabPage>(Form).First(t => t.Text == page));
     public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
     public string Last => Messages.Count == 0 ? "" : Messages[Messages.Count - 1];
     static void Assert(bool ok, string text) { if (!ok) throw new InvalidOperationException(text); }
