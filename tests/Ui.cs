@@ -20,6 +20,7 @@ public sealed class Ui : IDisposable
     public MainForm Form;
     public readonly List<string> Messages = new List<string>();
     public readonly Queue<object> Answers = new Queue<object>();
+    readonly List<Exception> errors = new List<Exception>();
     readonly HashSet<Form> handled = new HashSet<Form>();
     readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 40 };
 
@@ -48,7 +49,7 @@ public sealed class Ui : IDisposable
             }
             else if (answer is string path)
                 f.BeginInvoke(new Action(() => { All<ComboBox>(f).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; ((Button)f.AcceptButton).PerformClick(); }));
-            else if (answer is Action<Form> act) f.BeginInvoke(new Action(() => act(f)));
+            else if (answer is Action<Form> act) f.BeginInvoke(new Action(() => { try { act(f); } catch (Exception x) { errors.Add(x); if (!f.IsDisposed) f.Close(); } }));
             else f.BeginInvoke(new Action(() => f.Close()));
         }
     }
@@ -64,19 +65,19 @@ public sealed class Ui : IDisposable
     /// <summary>Brings the control's pages to the front, as a user does before using it.</summary>
     public static T Show<T>(T control) where T : Control { for (Control c = control; c != null; c = c.Parent) if (c is TabPage page && page.Parent is TabControl pages) pages.SelectedTab = page; Pump(); return control; }
     public static void Click(Control root, string text) { Show(Named<Button>(root, text)).PerformClick(); Pump(); }
-    public static void Choose(ComboBox c, string item) { c.SelectedItem = item; Assert(c.SelectedItem as string == item || Convert.ToString(c.SelectedItem) == item, "no item " + item); Pump(); }
+    public static void Choose(ComboBox c, string item) { c.SelectedItem = c.Items.Cast<object>().First(i => Convert.ToString(i) == item); Pump(); }
     public static void Type(Control root, string name, string text) { Named<TextBox>(root, name).Text = text; Pump(); }
     public void Click(string text) => Click(Form, text);
     public void Type(string name, string text) => Type(Form, name, text);
     public void Tab(string page) => Show(All<TabPage>(Form).First(t => t.Text == page));
     public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
     public string Last => Messages.Count == 0 ? "" : Messages[Messages.Count - 1];
-    static void Assert(bool ok, string text) { if (!ok) throw new InvalidOperationException(text); }
 
     public void Dispose()
     {
         timer.Stop(); timer.Dispose();
         if (Form != null && !Form.IsDisposed) { Form.Dispose(); }
         Store.Dispose(); Pump(20);
+        if (errors.Count > 0) throw new AggregateException("a dialog's steps failed", errors);
     }
 }
