@@ -27,6 +27,8 @@ public sealed class Ui : IDisposable
     public Ui(Action<LedgerStore> seed = null, bool open = true)
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // The pointer rests off the windows, so no hover card opens unless a test asks for one.
+        Cursor.Position = new System.Drawing.Point(1399, 999);
         Store = new LedgerStore(Folder);
         if (seed != null) { seed(Store); Store.Save(); }
         timer.Tick += Answer; timer.Start();
