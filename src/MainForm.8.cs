@@ -186,25 +186,24 @@ namespace HouseholdLedger {
         /// </summary>
         private async Task WaitForHelper(UpdateJob job, string zip, string expected, bool alreadyAsked) {
             // The progress window stays open until the wait ends, so it is disposed there.
-            var progress = new UpdateProgress("更新の反映", true); {
-                progress.Show(this);
-                DateTime began = DateTime.UtcNow;
-                var timer = new WinFormsTimer { Interval = 400 };
-                timer.Tick += async delegate {
-                    string result = Path.Combine(job.JobFolder, "result.json");
-                    if (File.Exists(result)) {
-                        timer.Stop(); timer.Dispose(); progress.Finish(); progress.Dispose();
-                        UpdateResult done = UpdateJson.Read<UpdateResult>(File.ReadAllText(result, Encoding.UTF8));
-                        if (done.Success) {
-                            Enabled = true; RestoreUpdateDraft(); SetStatus("更新が完了しました。現在の版：1.3.0");
-                            await CheckUpdate(true);
-                        }
-                        else Close();
+            var progress = new UpdateProgress("更新の反映", true);
+            progress.Show(this);
+            DateTime began = DateTime.UtcNow;
+            var timer = new WinFormsTimer { Interval = 400 };
+            timer.Tick += async delegate {
+                string result = Path.Combine(job.JobFolder, "result.json");
+                if (File.Exists(result)) {
+                    timer.Stop(); timer.Dispose(); progress.Finish(); progress.Dispose();
+                    UpdateResult done = UpdateJson.Read<UpdateResult>(File.ReadAllText(result, Encoding.UTF8));
+                    if (done.Success) {
+                        Enabled = true; RestoreUpdateDraft(); SetStatus("更新が完了しました。現在の版：1.3.0");
+                        await CheckUpdate(true);
                     }
-                    else if (DateTime.UtcNow - began > TimeSpan.FromSeconds(65)) { timer.Stop(); timer.Dispose(); progress.Finish(); progress.Dispose(); MessageBox.Show(this, "更新の確認が中断しました。いつもの「家計簿.exe」から開き直すと復旧します。", "更新の確認"); Close(); }
-                };
-                timer.Start();
-            }
+                    else Close();
+                }
+                else if (DateTime.UtcNow - began > TimeSpan.FromSeconds(65)) { timer.Stop(); timer.Dispose(); progress.Finish(); progress.Dispose(); MessageBox.Show(this, "更新の確認が中断しました。いつもの「家計簿.exe」から開き直すと復旧します。", "更新の確認"); Close(); }
+            };
+            timer.Start();
         }
         /// <summary>
         /// Declared async void so form setup can start it without awaiting. A pending health job
