@@ -18,18 +18,19 @@ public sealed class InAppHelp : IDisposable {
   private readonly Form host; private Control target; private Tip current; private Panel popup; private Label titleLabel; private TextBox body; private bool enabled=true; private bool hidePending;
   private System.Drawing.Font titleFont;
   private System.Drawing.Font bodyFont;
+  private readonly EventHandler hostHide, enter, leave;
   /// <summary>
   /// On a hide tick, the card stays open while the pointer is over it or back over the target, so
   /// moving from the control onto the card does not close it.
   /// </summary>
-  public InAppHelp(Form form){host=form;host.Resize+=delegate{Hide();};host.Deactivate+=delegate{Hide();};timer.Tick+=delegate{timer.Stop();if(hidePending){var pt=host.PointToClient(Cursor.Position); if(popup!=null&&popup.Visible && popup.Bounds.Contains(pt))return; if(target!=null&&!target.IsDisposed && target.ClientRectangle.Contains(target.PointToClient(Cursor.Position)))return; Hide();}else ShowNow(target,current==null?"":current.Title,current==null?"":current.Text);};}
+  public InAppHelp(Form form){host=form;hostHide=delegate{Hide();};enter=(s,e)=>{Tip t;if(descriptions.TryGetValue((Control)s,out t))Arm((Control)s,t.Title,t.Text);};leave=delegate{ScheduleHide();};host.Resize+=hostHide;host.Deactivate+=hostHide;timer.Tick+=delegate{timer.Stop();if(hidePending){var pt=host.PointToClient(Cursor.Position); if(popup!=null&&popup.Visible && popup.Bounds.Contains(pt))return; if(target!=null&&!target.IsDisposed && target.ClientRectangle.Contains(target.PointToClient(Cursor.Position)))return; Hide();}else ShowNow(target,current==null?"":current.Title,current==null?"":current.Text);};}
   public bool Active { get { return enabled; } set { enabled=value; if(!value)Hide(); } }
   public void SetToolTip(Control control,string text){ SetToolTip(control,string.IsNullOrWhiteSpace(control.AccessibleName)?control.Text:control.AccessibleName,text); }
   /// <summary>
   /// Mouse handlers are attached only on the first registration. Later calls just replace the
   /// entry, which MouseEnter reads afresh each time.
   /// </summary>
-  public void SetToolTip(Control control,string title,string text){ if(!descriptions.ContainsKey(control)){control.MouseEnter+=delegate{Tip t;if(descriptions.TryGetValue(control,out t))Arm(control,t.Title,t.Text);};control.MouseLeave+=delegate{ScheduleHide();};} descriptions[control]=new Tip{Title=title,Text=text}; }
+  public void SetToolTip(Control control,string title,string text){ if(!descriptions.ContainsKey(control)){control.MouseEnter+=enter;control.MouseLeave+=leave;} descriptions[control]=new Tip{Title=title,Text=text}; }
   public string GetToolTip(Control control){Tip t;return descriptions.TryGetValue(control,out t)?t.Text:"";}
   /// <summary>
   /// Blank text never arms the timer. Re-arming restarts the full 550 ms and cancels any pending
@@ -82,6 +83,10 @@ public sealed class InAppHelp : IDisposable {
       // The top aligns with the control, clamped to stay 16 px inside the client area.
       int y=Math.Max(16,Math.Min(p.Y,host.ClientSize.Height-height-16));
       popup.Location=new Point(x,y); popup.Visible=true; popup.BringToFront(); }
-  public void Dispose(){timer.Dispose();if(popup!=null)popup.Dispose();if(titleFont!=null)titleFont.Dispose();if(bodyFont!=null)bodyFont.Dispose();}
+  /// <summary>
+  /// The handlers on the host and the registered controls are removed first, so a form that outlives
+  /// the helper no longer reaches its disposed timer and card.
+  /// </summary>
+  public void Dispose(){host.Resize-=hostHide;host.Deactivate-=hostHide;foreach(var c in descriptions.Keys){c.MouseEnter-=enter;c.MouseLeave-=leave;}timer.Dispose();if(popup!=null)popup.Dispose();if(titleFont!=null)titleFont.Dispose();if(bodyFont!=null)bodyFont.Dispose();}
   private sealed class Tip { public string Title; public string Text; }
 }}

@@ -440,7 +440,8 @@ namespace HouseholdLedger
         private bool AskUpdate(string version, string changes)
         {
             bool accepted = false;
-            using (var dialog = new Form { Text = "アップデート", ClientSize = new Size(640, 420), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Background, Font = new Font("Yu Gothic UI", 11), MinimizeBox = false, MaximizeBox = false })
+            using (var font = new Font("Yu Gothic UI", 11))
+            using (var dialog = new Form { Text = "アップデート", ClientSize = new Size(640, 420), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Background, Font = font, MinimizeBox = false, MaximizeBox = false })
             {
                 var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(25), ColumnCount = 1, RowCount = 4 };
                 layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

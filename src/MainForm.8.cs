@@ -131,16 +131,17 @@ namespace HouseholdLedger {
                         progress.Report(15, "発行元の署名とプログラム一式を確認しています");
                         // Verification runs on a worker thread so the form stays responsive; the
                         // token is checked only after Prepare returns, so a cancel takes effect
-                        // once it has finished.
+                        // once it has finished and abandons the staged job.
                         job = await Task.Run(() => UpdateTransaction.Prepare(ProductRuntime.Root, store.Folder, zip, "<RSAKeyValue><Modulus>88Tkb1t/8/LUohpE5Y+EmvHVvistX4w59t4i9F+tDbVf6ol37GHsm2u9nEX4+p1Tkk/tnvU0N3NNBebVbRmg7AtJW185Q9vstAsEStz7o/El1iAGd0P9sEN53PqH8ewaKMxahbaJGNwethqSvYyLuLWgN2VrJ3ovsVJDLnFyBXsZ/HkhNcJgqyUh16UFNvbT+VTthT+AsYtlmt18nyMDOIkmQpKOpI6u2EBbKNT+50MQffzsLRUnGNk97LA1yChN17dtFXU/kV9W+yK3BWgCfMKEtLR81jwx7zrAa2hWc0Zn87yngkTojoxvBswJvz2vOg6aDysJry4vYGCnma5jegm6qKHR5blUNh4jLnuR2qn45t1JWfzX0JVd+/ePtMeGF19HXuMZbUDgQozlj6xUMpIc7PSUbHIh5O5i6K/hVFw4TugWf8oQuuecAna9OUUQ3JMlaLvniLPAVo4G3dSRRKzGwQ/egQAbPoDvinp5npL2I2RfDv0y6XjUFBbBj1mp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"));
+                        if (progress.Cancellation.IsCancellationRequested) UpdateTransaction.Abandon(job);
                         progress.Cancellation.Token.ThrowIfCancellationRequested();
                         progress.Report(45, "署名・構成・全ファイルの一致を確認しました");
                     }
                     finally { progress.Finish(); }
                 }
                 // This catches a package whose staged version differs from the version the notice
-                // promised; a null expected skips the comparison.
-                if (expected != null && expected != job.To) throw new InvalidDataException("更新案内とプログラムの版が一致しません。");
+                // promised, and abandons the staged job; a null expected skips the comparison.
+                if (expected != null && expected != job.To) { UpdateTransaction.Abandon(job); throw new InvalidDataException("更新案内とプログラムの版が一致しません。"); }
                 // For a package not yet confirmed, the change notes shown to the user come from
                 // the verified staged folder.
                 if (!alreadyAsked && !AskUpdate(job.To, ReleaseProtocol.VerifyDirectory(job.Stage, "<RSAKeyValue><Modulus>88Tkb1t/8/LUohpE5Y+EmvHVvistX4w59t4i9F+tDbVf6ol37GHsm2u9nEX4+p1Tkk/tnvU0N3NNBebVbRmg7AtJW185Q9vstAsEStz7o/El1iAGd0P9sEN53PqH8ewaKMxahbaJGNwethqSvYyLuLWgN2VrJ3ovsVJDLnFyBXsZ/HkhNcJgqyUh16UFNvbT+VTthT+AsYtlmt18nyMDOIkmQpKOpI6u2EBbKNT+50MQffzsLRUnGNk97LA1yChN17dtFXU/kV9W+yK3BWgCfMKEtLR81jwx7zrAa2hWc0Zn87yngkTojoxvBswJvz2vOg6aDysJry4vYGCnma5jegm6qKHR5blUNh4jLnuR2qn45t1JWfzX0JVd+/ePtMeGF19HXuMZbUDgQozlj6xUMpIc7PSUbHIh5O5i6K/hVFw4TugWf8oQuuecAna9OUUQ3JMlaLvniLPAVo4G3dSRRKzGwQ/egQAbPoDvinp5npL2I2RfDv0y6XjUFBbBj1mp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>").Changes)) {

@@ -22,6 +22,7 @@ public class PastAmountTests
         using var ui = new Ui();
         ui.Answers.Enqueue((Action<Form>)(f =>
         {
+            Assert.DoesNotContain(0, ((TableLayoutPanel)Ui.Named<Button>(f, "金額を保存").Parent.Parent).GetRowHeights());
             Enter(f, "月別", 2024, 5, "電気代", "7500");
             Enter(f, "月別", 2024, 6, "電気代", "7000");
             Enter(f, "年度合計", 2022, 4, "水道代", "48000");

@@ -144,6 +144,7 @@ public class UpdateTests
             ui.Form = new MainForm(ui.Store); ui.Form.Show(); Ui.Pump(300);
             var health = UpdateJson.Read<HealthReport>(File.ReadAllText(Path.Combine(job.JobFolder, "health.json")));
             Assert.Equal(job.Token, health.Token); Assert.True(health.Shown); Assert.False(ui.Form.Enabled);
+            Assert.True(Application.OpenForms.OfType<UpdateProgress>().Single().Visible);
             File.WriteAllText(Path.Combine(job.JobFolder, "result.json"), UpdateJson.Write(new UpdateResult { Success = true }));
             Ui.Until(() => ui.Form.Enabled, 10);
             Assert.Empty(Application.OpenForms.OfType<UpdateProgress>());
