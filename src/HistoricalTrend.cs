@@ -3,7 +3,7 @@
  * HistoricalAmount spans Months months from Start. A HistoricalRow gives a difference and rate
  * only when every expected month is covered.
  */
-using System; using System.Collections.Generic; using System.Globalization; using System.Linq;
+using System; using System.Collections.Generic; using System.Globalization;
 namespace HouseholdLedger {
  public sealed class HistoricalItem {
   public string Id{get;set;} public string Name{get;set;} public string Category{get;set;} public string Words{get;set;}

@@ -10,7 +10,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Collections.Generic;
 using System.Windows.Forms;
 namespace HouseholdLedger{
 /// <summary>

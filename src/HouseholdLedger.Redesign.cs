@@ -7,9 +7,6 @@
  */
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Linq;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace HouseholdLedger {

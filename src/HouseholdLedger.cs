@@ -17,13 +17,8 @@ using System.Text;
 using System.Globalization;
 using System.Linq;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-using System.Net.Http;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
 using System.Security.Cryptography;
-using System.IO.Compression;
 
 namespace HouseholdLedger
 {

@@ -11,11 +11,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace HouseholdLedger
 {

@@ -8,11 +8,9 @@
  * report any error in a dialog.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 using System.Windows.Forms;
 

@@ -1,20 +1,15 @@
-// ロジック | 家計簿アップデート | 2026/07/14 21:26:25
+/*
+ * The main window's update jobs: checking the update feed, downloading and preparing a signed
+ * package, handing it to the updater, and waiting for the updater's result after a health-check
+ * start.
+ */
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Speech.Synthesis;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Drawing.Imaging;
-using System.Windows.Forms.DataVisualization.Charting;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using WinFormsTimer = System.Windows.Forms.Timer;

@@ -10,18 +10,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Drawing;
 using System.Linq;
-using System.Net.Http;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using System.ComponentModel;
-using System.Security.Cryptography;
 
 namespace HouseholdLedger
 {

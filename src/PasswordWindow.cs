@@ -4,7 +4,7 @@
  * ShowDialog returns OK.
  */
 namespace HouseholdLedger;
-using System; using System.Drawing; using System.Windows.Forms;
+using System.Drawing; using System.Windows.Forms;
 public sealed class PasswordWindow:Form{
  /// <summary>
  /// Reads the box directly, so it also returns text after a cancel; check the dialog result first.

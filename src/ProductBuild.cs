@@ -1,8 +1,6 @@
 /*
  * Fixed product identity constants, plus a SignedBuild property whose getter always returns true.
  */
-using System;
-
 namespace HouseholdLedger
 {
     public static class ProductBuild

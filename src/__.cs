@@ -1,18 +1,9 @@
-// 分析 | 家計簿アップデート | 2026/07/14
+/*
+ * Selects the past amounts entered by hand for a month or fiscal year and totals them per item.
+ */
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Speech.Synthesis;
-using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
-using System.Drawing.Imaging;
-using System.Windows.Forms.DataVisualization.Charting;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security;
-using System.Windows.Forms;
 namespace HouseholdLedger {
     /// <summary>
     /// Holds the amounts found for a past period. Total is summed again from Values on every read,
