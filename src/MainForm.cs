@@ -1,367 +1,169 @@
 /*
- * Handles the past hand-entered monthly or fiscal-year amounts on the main form. It opens the
- * entry and matching dialogs, switches the comparison tab between comparing records with each
- * other and comparing past entries with records, and adds daily/past toggles to the history and
- * report tabs. It also draws past entries into the records grid, the summary grid and the donut.
- * The shared loading flag is set while code changes several controls at once, so the change
- * handlers skip their refresh work, and one refresh runs at the end. Periods are half-open (begin
- * inclusive, end exclusive), so captions show the end minus one day as the last month.
+ * Builds the ledger's main window: a header with a help toggle, six button pages and a status
+ * footer, all reading and writing settings through the shared store. The constructor stops at once
+ * when a license is required but missing. Otherwise it builds each page, then loads items, data,
+ * help state and display settings in a fixed order. Backup settings are edited in controls but
+ * take effect only after they are saved, and an automatic backup runs after the close prompt lets
+ * the window close. Help popups, help buttons and CSV export all go through shared helpers that
+ * report any error in a dialog.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 
-namespace HouseholdLedger
-{
-    public sealed partial class MainForm : Form
-    {
-        public const string AiExplanation = "AI仕分けは、家計簿アプリからインターネット経由でAIへ直接問い合わせる機能です。そのための接続設定が必要です。\r\n\r\nできること：購入内容と店名を見て、登録した使い道（食費・消耗品など）から候補を1つ提案します。判断が難しい場合は、内容の追記や分けての登録を案内します。候補を確認してから記録できます。\r\n\r\nWindows 11にChatGPTのデスクトップ版を入れる必要はありません。OpenAIの接続用キー（APIキー）とインターネット接続が必要です。APIの利用分はChatGPTの利用枠とは別に管理され、費用がかかる場合があります。\r\n\r\n送る情報：その時に入力した購入内容・店名・使い道の一覧。金額・日付・メモ・過去の家計簿全体は送りません。「AIに問い合わせる」を押した時だけ送信します。\r\n\r\n接続しなくても、入力・集計・グラフ・予算管理・履歴からの候補表示は使えます。履歴候補はこのPC内で処理します。";
-        private readonly LedgerStore store;
-        private readonly InAppHelp tips;
-        private readonly List<Button> helpButtons = new List<Button>();
-        private CheckBox helpSwitch;
-        private ButtonPages tabs;
-
-        private DateTimePicker entryDate;
-        private TextBox amount, primaryAmount, secondaryAmount, content, merchant, note;
-        private ComboBox payment, secondaryPayment, category, compareOrigin;
-        private Label editTitle, status, entryMessage, suggestionHint, aiState;
-        private FlowLayoutPanel suggestions;
-        private Button saveEntry, aiButton, historicalMatches;
-        private readonly Timer historyTimer = new Timer { Interval = 400 };
-        /// <summary>
-        /// Id of the record being edited in the entry form; the code shown never reads or writes
-        /// it.
-        /// </summary>
-        private string editingId;
-        /// <summary>
-        /// loading is the guard the handlers here check: while it is true, selection changes only
-        /// restyle controls and do not refresh views.
-        /// </summary>
-        private bool dirty, loading;
-        private Button historicalHistoryButton;
-        /// <summary>
-        /// Which source each tab shows: true means past hand entries, false means daily records;
-        /// history and report switch separately.
-        /// </summary>
-        private bool historyPast, reportPast;
-        private RadioButton historyDailyChoice, historyPastChoice, reportDailyChoice, reportPastChoice;
-        private TableLayoutPanel entryRows, entryForm;
-        private Panel starterGuide, hintSection;
-        private Button toggleHintButton, setupStartButton, budgetStartButton;
-        private bool hintsExpanded;
-
-        // 履歴タブ
-        private ComboBox year, month, filterCategory, filterPayment, filterGroup, grouping;
-        private ComboBox rYear, rMonth, rCategory, rPayment, rGroup;
-        private TextBox search, rSearch;
-        private DataGridView records, summary;
-        private Label historyTotal, reportTitle, reportTotal, reportCount, reportBudget;
-        private Donut donut;
-
-        // 予算タブ
-        private DateTimePicker budgetMonth;
-        private ComboBox budgetCategory;
-        private TextBox budgetAmount;
-        private DataGridView budgetGrid;
-        private Label budgetHint;
-
-        // 設定タブ
-        private ListBox categoriesList, paymentsList, paymentsList2, pointsList, electronicList;
-        private TextBox categoryName, paymentName, paymentName2, pointName, electronicName;
-        private ComboBox paymentGroup, paymentGroup2;
-        private TextBox apiKey, model, updateUrl, backupDirectory;
-        private ComboBox backupMode;
-        private Label aiSaved, updateState, backupState, licenseState;
-        private bool keyChanged, updateBusy, updateClosing;
-        private string updateInputBaseline;
-        private ButtonPages settingsTabs;
-        private ComboBox displayText, displayContrast, fiscalStart, helpMode, windowMode;
-        private ComboBox compareUnit, compareYearA, compareMonthA, compareYearB, compareMonthB, compareGrouping, compareGroup, comparePayment;
-        private Label compareCaption, compareTotal;
-        private DataGridView compareGrid;
-        private RateBars rateBars;
-        private ButtonPages comparisonViews;
-
-        private readonly Dictionary<Control, Font> displayFonts = new Dictionary<Control, Font>();
-        private readonly Dictionary<Control, Color[]> displayColors = new Dictionary<Control, Color[]>();
-        private readonly Dictionary<TableLayoutPanel, float[][]> displayTables = new Dictionary<TableLayoutPanel, float[][]>();
-        private readonly List<Font> scaledFonts = new List<Font>();
-        private float previousScale = 1f;
-        private bool displayReady;
-        private bool fittingEntry;
-
-        /// <summary>
-        /// The tab index is captured before the dialog opens so the view can return to the same
-        /// place afterwards.
-        /// </summary>
-        private void OpenHistoricalInput(string selectedId = null)
-        {
-            int returnTab = tabs.SelectedIndex;
-            Safe(delegate {
-                using (HistoricalWindow window = new HistoricalWindow(store) { SelectOnShown = selectedId })
-                {
-                    if (window.ShowDialog(this) == DialogResult.OK)
-                    {
-                        // Held true while the combos below change, so their handlers and the
-                        // source toggles do not refresh one by one; a single RefreshAll runs after
-                        // the finally.
-                        loading = true;
-                        try
-                        {
-                            // Runs before the year selections below, which pick the saved entry's
-                            // year from the year combos.
-                            RefreshYears();
-                            // Index 1 is "compare past entries with records", so the comparison
-                            // tab opens in past mode after any save.
-                            compareOrigin.SelectedIndex = 1;
-                            if (window.LastSaved != null)
-                            {
-                                HistoricalAmount saved = window.LastSaved;
-                                // A 12-month entry selects yearly comparison (index 1), and
-                                // anything else selects monthly. For example, a saved entry
-                                // beginning 2021/4 with Months 12 gives unit 1, year A "2021" and
-                                // month A index 3.
-                                compareUnit.SelectedIndex = saved.Months == 12 ? 1 : 0;
-                                compareYearA.SelectedItem = saved.Begin.Year.ToString();
-                                compareMonthA.SelectedIndex = saved.Begin.Month - 1;
-                            }
-                            SelectSavedPast(window.LastSaved);
-                            // Going back to tab 1 keeps the user there; from any other tab the
-                            // form lands on tab 3.
-                            tabs.SelectedIndex = returnTab == 1 ? 1 : 3;
-                        }
-                        finally { loading = false; }
-                        RefreshAll();
-                    }
-                }
-            });
-        }
-        private Control HistoricalActions()
-        {
-            compareOrigin = Theme.Combo();
-            compareOrigin.Dock = DockStyle.None;
-            compareOrigin.Width = 285;
-            compareOrigin.Items.AddRange(new object[] { "記録同士を比較", "過去の手入力と記録を比較" });
-            compareOrigin.SelectedIndex = 0;
-
-            Button inputButton = Theme.Button("過去の金額を入力・編集", true);
-            historicalMatches = Theme.Button("記録との対応を確認", false);
-            // Hidden at first; nothing in this part shows it again.
-            historicalMatches.Visible = false;
-            inputButton.Click += delegate { OpenHistoricalInput(); };
-            AttachHelp(inputButton, "過去の金額を入力・編集", "使い始める前の電気代・水道代などを、月別または年度合計で入れます。履歴を見る画面の入口と同じ専用画面です。日々の支出や予算には足しません。");
-            AttachHelp(historicalMatches, "記録との対応を確認", "Bで選んだ期間の記録を、電気代・水道代などの比較項目へ対応させます。未対応や複数の項目に当たる記録を確認でき、元の支出は変えません。");
-            historicalMatches.Click += delegate
-            {
-                Safe(delegate {
-                    int yearB = int.Parse(Pick(compareYearB));
-                    bool annualB = Pick(compareUnit) == "年度の比較";
-                    // A yearly B period starts at the configured fiscal start month; a monthly one
-                    // uses the chosen month, with index 0 meaning January.
-                    int monthB = annualB ? store.Settings.FiscalStartMonth : compareMonthB.SelectedIndex + 1;
-                    DateTime begin = new DateTime(yearB, monthB, 1);
-                    // The end is exclusive. For example, year B 2023 with fiscal start 4 gives
-                    // 2023/4/1 up to 2024/4/1, and monthly B of 2023/6 gives 2023/6/1 up to
-                    // 2023/7/1.
-                    using (HistoricalMatchWindow window = new HistoricalMatchWindow(store, begin, annualB ? begin.AddYears(1) : begin.AddMonths(1)))
-                    {
-                        // The comparison is only redrawn when the dialog reports OK.
-                        if (window.ShowDialog(this) == DialogResult.OK) RefreshComparison();
-                    }
-                });
-            };
-            compareOrigin.SelectedIndexChanged += delegate { if (!loading) RefreshComparison(); };
-            AttachHelp(compareOrigin, "比較元を選ぶ", "過去の手入力はA、日々の記録はBとして比較します。未入力の金額や未対応の記録を0円とみなして増減率を出すことはありません。");
-            return Actions(compareOrigin, inputButton, historicalMatches);
-        }
-        private void RenderHistoricalComparison(DateTime beginA, DateTime endA, DateTime beginB, DateTime endB)
-        {
-            // Column A is the past hand entries and column B is this ledger's records, each over
-            // its own half-open range.
-            HistoricalResult result = HistoricalComparison.Compare(store.Data, beginA, endA, beginB, endB);
-            compareGrid.Columns[0].HeaderText = "比較項目";
-            compareGrid.Columns[1].HeaderText = "A：過去の手入力";
-            compareGrid.Columns[2].HeaderText = "B：この家計簿の記録";
-            compareGrid.Rows.Clear();
-            foreach (HistoricalRow row in result.Rows)
-            {
-                // With nothing entered for the item, column A shows the coverage text instead of
-                // an amount. A partial entry gets a suffix saying only the entered part is summed.
-                string aText = row.Covered == 0 ? row.Coverage : Theme.Yen(row.Entered) + (row.Complete ? "" : "（入力分）");
-                // A missing difference shows a dash. A missing rate beside a present difference
-                // means the A side is zero, so the rate cannot be computed.
-                int index = compareGrid.Rows.Add(row.Item.Name, aText, row.ActualCount == 0 ? "記録なし" : Theme.Yen(row.Actual), row.Difference == null ? "—" : SignedYen(row.Difference.Value), row.Rate == null ? (row.Difference == null ? "—" : "比較元0円：算出不可") : RateText(row.Rate));
-                compareGrid.Rows[index].Cells[1].ToolTipText = row.Coverage;
-                compareGrid.Rows[index].Cells[4].ToolTipText = row.Coverage + " ／ 現在の記録 " + row.ActualCount + "件";
-            }
-            // Totals and bars use only rows that have a difference, so A and B sum the same set of
-            // items.
-            List<HistoricalRow> comparable = result.Rows.Where(r => r.Difference != null).ToList();
-            decimal beforeTotal = comparable.Sum(r => r.Entered), afterTotal = comparable.Sum(r => r.Actual);
-            compareTotal.Text = comparable.Count == 0 ? "比較できる項目はまだありません。過去の金額と、現在の記録の対応を確認してください。" : "比較できる項目：" + comparable.Count + "件　A：" + Theme.Yen(beforeTotal) + " → B：" + Theme.Yen(afterTotal) + "　／ 未対応・要確認：" + result.Unresolved.Count + "件";
-            compareCaption.Text = "A（手入力）：" + beginA.ToString("yyyy/M") + "～" + endA.AddDays(-1).ToString("yyyy/M") + "　B（記録）：" + beginB.ToString("yyyy/M") + "～" + endB.AddDays(-1).ToString("yyyy/M") + "\n未入力・年の途中までの入力・記録なしは増減を出しません。過去の金額を入力し、対応を確認してください。";
-            rateBars.Rows = comparable.Select(r => new ComparisonRow { Name = r.Item.Name, Before = r.Entered, After = r.Actual }).ToList();
-            // Each bar gets 42 pixels plus 32 for margins, never less than 240. For example, 6
-            // rows give 284, and 4 rows give 200, which is raised to 240.
-            rateBars.Height = Math.Max(240, comparable.Count * 42 + 32);
-            rateBars.Invalidate();
-        }
-        private Control SourceAndFilter(bool history)
-        {
-            TableLayoutPanel block = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, RowCount = 2 };
-            block.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            block.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            FlowLayoutPanel selector = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
-            selector.Controls.Add(Theme.Label("表示するデータ", 10f, true));
-            // Radio buttons drawn as flat toggle buttons. The same builder makes the pair for the
-            // history tab and for the report tab, and the fields below remember which pair is
-            // which.
-            RadioButton daily = SourceChoice("日々の記録"), past = SourceChoice("過去の手入力");
-            // Checked is set before the handler is attached, so it does not run here; that is why
-            // the daily button is coloured by hand further down.
-            daily.Checked = true; selector.Controls.Add(daily); selector.Controls.Add(past);
-            if (history) { historyDailyChoice = daily; historyPastChoice = past; }
-            else { reportDailyChoice = daily; reportPastChoice = past; }
-            EventHandler changed = delegate(object sender, EventArgs e) {
-                RadioButton checkedButton = (RadioButton)sender;
-                // CheckedChanged fires for both the button turning off and the one turning on.
-                // Returning on the unchecked one makes each switch run once.
-                if (!checkedButton.Checked) return;
-                checkedButton.BackColor = Theme.Pale; checkedButton.ForeColor = Theme.Accent;
-                RadioButton other = ReferenceEquals(checkedButton, daily) ? past : daily;
-                other.BackColor = Color.White; other.ForeColor = Theme.Ink;
-                // While loading is set, only the colours change; state and filters are left to the
-                // code that set the flag.
-                if (loading) return;
-                // The previous value is restored rather than cleared, so a caller that already
-                // holds loading keeps it. The refresh runs after loading is restored, so the
-                // refresh methods see it unset.
-                bool old = loading; loading = true;
-                try {
-                    if (history) historyPast = ReferenceEquals(checkedButton, past);
-                    else reportPast = ReferenceEquals(checkedButton, past);
-                    SyncSourceFilters(history);
-                } finally { loading = old; }
-                if (history) RefreshRecords(); else RefreshReport();
-            };
-            daily.CheckedChanged += changed; past.CheckedChanged += changed;
-            daily.BackColor = Theme.Pale;
-            AttachHelp(daily, "日々の記録", "入力する画面やPDFから登録した、1件ずつの買い物を表示・集計します。過去の月額・年額は足しません。");
-            AttachHelp(past, "過去の手入力", "過去の金額を入力した月額・年度合計だけを表示・集計します。日々の明細と二重に足さず、選んだ側だけの合計とグラフを表示します。年額を月別へ分割することはありません。");
-            block.Controls.Add(selector, 0, 0); block.Controls.Add(FilterBar(!history), 0, 1);
-            return block;
-        }
-        private RadioButton SourceChoice(string text)
-        {
-            RadioButton button = new RadioButton { Appearance = Appearance.Button, AutoSize = true, Text = text, AccessibleName = text, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Theme.Ink, Padding = new Padding(16, 6, 16, 6), Margin = new Padding(12, 0, 0, 4), Cursor = Cursors.Hand };
-            button.FlatAppearance.BorderColor = Theme.Line; return button;
-        }
-        private void SyncSourceFilters(bool history)
-        {
-            bool past = history ? historyPast : reportPast;
-            ComboBox cat = history ? filterCategory : rCategory, pay = history ? filterPayment : rPayment, grp = history ? filterGroup : rGroup;
-            ComboBox m = history ? month : rMonth; TextBox keyword = history ? search : rSearch;
-            // The category filter lists past comparison items in past mode and spending categories
-            // in daily mode, and always starts on "すべて" (all).
-            FillCombo(cat, new[] { "すべて" }.Concat(past ? store.Data.HistoricalItems.Select(i => i.Name) : (IEnumerable<string>)store.Data.Categories), "すべて");
-            // Past entries carry no payment method or group, so those filters are disabled; the
-            // grouping combo is only changed for the report tab.
-            pay.Enabled = !past; grp.Enabled = !past; if (!history) grouping.Enabled = !past;
-            // The first month item is the whole-period choice: it reads as fiscal year in past
-            // mode and calendar year otherwise.
-            if (m.Items.Count > 0) m.Items[0] = past ? "年度全体" : "年全体";
-            TableLayoutPanel bar = cat.Parent as TableLayoutPanel;
-            // The labels are found by cell position (column 2 and column 5 of row 0) in the filter
-            // bar; if they move, the lookups return another control or null and the text stays as
-            // it was.
-            if (bar != null) { Label catLabel = bar.GetControlFromPosition(2, 0) as Label; if (catLabel != null) catLabel.Text = past ? "比較項目" : "使い道"; Label kw = bar.GetControlFromPosition(5,0) as Label; if (kw != null) kw.Text = past ? "項目・メモを検索" : "店名・内容を検索"; }
-            AttachHelp(cat, past ? "比較項目" : "使い道", past ? "電気代・水道代など、過去入力の項目で絞り込みます。すべてを選ぶと、この期間の入力分を合計します。" : "登録した使い道で日々の記録を絞り込みます。");
-            AttachHelp(m, past ? "月・年度" : "月・年", past ? "月を選ぶと、その月の入力だけを表示します。年度全体は設定した開始月から12か月です。年度合計は月額へ割り振りません。" : "年全体、または各月の記録を表示します。");
-            AttachHelp(keyword, past ? "項目・メモの検索" : "店名・内容の検索", past ? "過去に入力した項目名とメモから探します。" : "日々の記録の店名・購入内容・メモから探します。");
-        }
-        /// <summary>
-        /// The end is exclusive. For example, Start 2023/4/1 and End 2024/4/1 print as
-        /// 2023/4～2024/3, with a note added when yearly amounts could not be placed in the range.
-        /// </summary>
-        private string PastPeriodNote(PastReportResult result) { return result.Start.ToString("yyyy/M") + "～" + result.End.AddDays(-1).ToString("yyyy/M") + "（入力されている分の合計）" + (result.OutsidePeriod > 0 ? " ／ 対象期間へ分割できない年額 " + result.OutsidePeriod + "件は含めません" : ""); }
-        private void RenderPastHistory()
-        {
-            // false selects the history tab's filters and true the report tab's; the fiscal start
-            // month sets where a fiscal year begins.
-            PastReportResult result = PastReporting.Select(store.Data, ReadFilter(false), store.Settings.FiscalStartMonth);
-            ConfigurePastColumns(true); records.Rows.Clear();
-            foreach (HistoricalAmount saved in result.Values)
-            {
-                int index = records.Rows.Add(HistoricalComparison.Period(saved), "", store.Data.HistoricalItems.First(i => i.Id == saved.ItemId).Name, "", "", Theme.Yen(saved.Amount), "");
-                // The row Tag keeps the entry itself, which the edit and delete actions read back;
-                // the note is shown as a tooltip on the item cell.
-                records.Rows[index].Tag = saved; records.Rows[index].Cells["content"].ToolTipText = saved.Note;
-            }
-            historyTotal.Text = result.Values.Count + " 件 ／ 過去の金額 " + Theme.Yen(result.Total);
-            // The full period note goes into the accessible description, while the visible text
-            // only gains a short hint when yearly amounts fall outside the range.
-            historyTotal.AccessibleDescription = PastPeriodNote(result);
-            if (result.OutsidePeriod > 0) historyTotal.Text += " ／ 年額は年度全体で確認";
-        }
-        private void ConfigurePastColumns(bool past)
-        {
-            records.Columns["merchant"].Visible = !past; records.Columns["category"].Visible = !past; records.Columns["payment"].Visible = !past;
-            records.Columns["date"].HeaderText = past ? "対象の期間" : "日付"; records.Columns["content"].HeaderText = past ? "比較項目" : "購入内容"; records.Columns["amount"].HeaderText = past ? "金額" : "合計";
-            // The matched column is only hidden here, never shown again.
-            if (past) records.Columns["matched"].Visible = false;
-        }
-        private void RenderPastReport()
-        {
-            PastReportResult result = PastReporting.Select(store.Data, ReadFilter(true), store.Settings.FiscalStartMonth);
-            List<TotalRow> rows = PastReporting.Group(store.Data, result);
-            reportTotal.Text = Theme.Yen(result.Total); reportCount.Text = result.Values.Count + " 件（過去の入力）";
-            reportTitle.Text = "過去の手入力：" + PastPeriodNote(result); reportTitle.MaximumSize = new Size(840, 0);
-            summary.Columns[0].HeaderText = "比較項目"; summary.Rows.Clear();
-            // The palette is cycled by row index, so the 9th row with an 8-colour palette reuses
-            // the first colour.
-            for (int index = 0; index < rows.Count; index++) { TotalRow row = rows[index]; int i = summary.Rows.Add("● " + row.Name, Theme.Yen(row.Amount), row.Percent.ToString("0.0") + " %"); summary.Rows[i].Cells[0].Style.ForeColor = Theme.Palette[index % Theme.Palette.Length]; }
-            // The empty text depends on the cause: entries that add up to zero, only yearly
-            // amounts outside the range, or no entries at all.
-            donut.Rows = rows; donut.Total = result.Total; donut.EmptyText = result.Values.Count > 0 ? "入力された金額は0円" : result.OutsidePeriod > 0 ? "年額は年度全体で確認" : "この期間の入力はありません"; donut.EmptyCaption = "過去の手入力の集計"; donut.Invalidate();
-            reportBudget.Text = "対象外（過去入力）"; reportBudget.ForeColor = Theme.Muted;
-        }
-        private void SelectSavedPast(HistoricalAmount saved)
-        {
-            // Setting Checked fires the toggle handlers, but callers hold loading, so those
-            // handlers only restyle; the flags and filters are set directly here for that reason.
-            historyPast = true; reportPast = true; historyPastChoice.Checked = true; reportPastChoice.Checked = true;
-            SyncSourceFilters(true); SyncSourceFilters(false);
-            if (saved == null) return;
-            year.SelectedItem = saved.Begin.Year.ToString(); rYear.SelectedItem = saved.Begin.Year.ToString();
-            // Month index 0 is the whole-period choice, so month n sits at index n. For example,
-            // an entry beginning in July selects 7, and a 12-month entry selects 0.
-            month.SelectedIndex = saved.Months == 12 ? 0 : saved.Begin.Month; rMonth.SelectedIndex = saved.Months == 12 ? 0 : saved.Begin.Month;
-            search.Clear(); rSearch.Clear();
-        }
-        private void SelectPastForEdit()
-        {
-            // Throws when nothing is selected, and also when the selected row is a daily record
-            // without a past entry in its Tag.
-            if (records.SelectedRows.Count == 0) throw new InvalidOperationException("編集する過去の金額の行を選んでください。");
-            HistoricalAmount saved = records.SelectedRows[0].Tag as HistoricalAmount;
-            if (saved == null) throw new InvalidOperationException("過去の金額の行を選び直してください。");
-            // Passes the id so the dialog can select that entry when it opens.
-            OpenHistoricalInput(saved.Id);
-        }
-        private void DeletePastFromHistory()
-        {
-            Safe(delegate {
-                if (records.SelectedRows.Count == 0) throw new InvalidOperationException("削除する過去の金額を選んでください。");
-                HistoricalAmount saved = (HistoricalAmount)records.SelectedRows[0].Tag;
-                if (MessageBox.Show(this, HistoricalComparison.Period(saved) + " の過去の金額を削除しますか？\n日々の記録はそのまま残ります。", "過去の金額", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-                // Every past entry with that id is removed through the store; daily records are
-                // left as they are, as the prompt tells the user.
-                store.Change(delegate (LedgerData d) { d.HistoricalAmounts.RemoveAll(a => a.Id == saved.Id); });
-                RefreshAll();
-            });
-        }
-    }
+namespace HouseholdLedger {
+public sealed partial class MainForm : Form {
+ /// <summary>
+ /// Writes the rows picked by the current filter and fiscal start month as CSV, one row per value,
+ /// each cell passed through CsvCell. The item name comes from First, so a value whose ItemId has
+ /// no item throws; Safe then shows the message and no file is written. Amounts are written as
+ /// whole numbers with no separators. The UTF-8 encoding is created with a byte order mark so
+ /// readers can detect the encoding.
+ /// </summary>
+ void ExportPastCsv(){Safe(delegate{using(var dialog=new SaveFileDialog{Title="表示中の過去の金額をCSVで保存",Filter="CSVファイル|*.csv",FileName="家計簿_過去の手入力.csv"}){if(dialog.ShowDialog(this)==DialogResult.OK){var result=PastReporting.Select(store.Data,ReadFilter(false),store.Settings.FiscalStartMonth);StringBuilder csv=new StringBuilder("対象期間,開始日,月数,比較項目,金額,メモ\r\n");foreach(HistoricalAmount v in result.Values)csv.AppendLine(string.Join(",",new[]{HistoricalComparison.Period(v),v.Start,v.Months.ToString(),store.Data.HistoricalItems.First(i=>i.Id==v.ItemId).Name,v.Amount.ToString("0"),v.Note}.Select(CsvCell)));File.WriteAllText(dialog.FileName,csv.ToString(),new UTF8Encoding(true));SetStatus("表示中の過去の金額をCSVに保存しました。");}}});}
+ public MainForm(LedgerStore value){
+  // Throws before any control is created, so an unactivated copy never gets a window.
+  if(Licensing.Required && !Licensing.IsActivated(value))throw new InvalidOperationException("このPCのライセンス認証が必要です。");
+  // The store is assigned before any page is built, because the builders and the help toggle read
+  // its settings.
+  Theme.UiScale=1f; store=value; tips=new InAppHelp(this); Text="家計簿  はじめの一冊  v1.3.0"+(Licensing.Required?"":"（認証なし版）");Font=new Font("Yu Gothic UI",10F);BackColor=Theme.Background;ForeColor=Theme.Ink;
+  // The icon is cloned because the loaded one is disposed when the using block ends. A missing
+  // resource keeps the default icon.
+  using(Stream iconStream=typeof(MainForm).Assembly.GetManifestResourceStream("HouseholdLedger.app.ico")){if(iconStream!=null){using(Icon loaded=new Icon(iconStream,new Size(32,32)))Icon=(Icon)loaded.Clone();}}
+  StartPosition=FormStartPosition.CenterScreen;ClientSize=new Size(1220,860);MinimumSize=new Size(1040,740);AutoScaleMode=AutoScaleMode.Dpi;
+  // Three rows: a 110 px header, a body that takes the rest of the height, and a 30 px footer.
+  TableLayoutPanel root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3,Margin=Padding.Empty};root.RowStyles.Add(new RowStyle(SizeType.Absolute,110));root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,30));
+  TableLayoutPanel hero=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,Padding=new Padding(25,13,25,12),BackColor=Color.White};hero.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));hero.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,225));
+  FlowLayoutPanel titles=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(0,5,0,0)};titles.Controls.Add(Theme.Label("はじめの一冊",21,true));titles.Controls.Add(Theme.Label("毎日の支出を、わかりやすく。",10,false));
+  TableLayoutPanel heroLeft=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2};heroLeft.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,96));heroLeft.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));GentleArt wallet=new GentleArt("wallet"){Dock=DockStyle.Fill};heroLeft.Controls.Add(wallet,0,0);heroLeft.Controls.Add(titles,1,0);hero.Controls.Add(heroLeft,0,0);
+  // Each change writes the flag into settings, applies it and saves it at once. A save failure is
+  // shown through Error.
+  helpSwitch=new SoftToggle{Appearance=Appearance.Button,FlatStyle=FlatStyle.Flat,TextAlign=ContentAlignment.MiddleCenter,Dock=DockStyle.Fill,Checked=store.Settings.HelpEnabled,Margin=new Padding(0,9,0,9),Cursor=Cursors.Hand};helpSwitch.FlatAppearance.BorderColor=Theme.Line;helpSwitch.AccessibleName="説明の小窓 ON OFF";helpSwitch.CheckedChanged+=delegate{store.Settings.HelpEnabled=helpSwitch.Checked;ApplyHelp();try{store.SaveSettings(false);SetStatus(helpSwitch.Checked?"説明の小窓をONにしました。項目名や入力欄にマウスを重ねてください。":"説明の小窓をOFFにしました。");}catch(Exception ex){Error(ex);}};hero.Controls.Add(helpSwitch,1,0);root.Controls.Add(hero,0,0);
+  // Pages are added in this order, so their indexes are fixed; the report page is index 2, which
+  // the tab handler below relies on.
+  tabs=new ButtonPages{PrimaryFirst=true,Dock=DockStyle.Fill,Padding=new Point(20,10),Margin=new Padding(18,15,18,8),Font=new Font("Yu Gothic UI",10F)}; BuildEntry(Tab("入力する")); BuildHistory(Tab("履歴を見る"));BuildReport(Tab("集計・グラフ"));BuildComparison(Tab("月・年度の比較"));BuildBudget(Tab("予算と残り"));BuildSettingsHub(Tab("設定"));root.Controls.Add(tabs,0,1);
+  status=Theme.Label("このPCに保存します。AI接続は未設定でも使えます。",9,false);status.Dock=DockStyle.Fill;status.Padding=new Padding(20,0,0,0);TableLayoutPanel footer=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2};footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));footer.Controls.Add(status,0,0);Label attribution=Theme.Label("DorriTro",8,false);attribution.ForeColor=Theme.Muted;attribution.Margin=new Padding(12,5,22,5);footer.Controls.Add(attribution,1,0);root.Controls.Add(footer,0,2);
+  // The timer stops itself before refreshing, so each start gives exactly one suggestion refresh.
+  // The report is rebuilt only when its page is selected. The close handler cancels when unsaved
+  // input exists and the user does not answer Yes, unless updateClosing is set. ApplyHelp runs
+  // after all pages are built, so every help button is already in the list it hides or shows.
+  Controls.Add(root);historyTimer.Tick+=delegate{historyTimer.Stop();RefreshSuggestions();};tabs.SelectedIndexChanged+=delegate{tips.Hide();if(tabs.SelectedIndex==2)RefreshReport();};FormClosing+=delegate(object sender,FormClosingEventArgs e){if(dirty && !updateClosing && MessageBox.Show(this,"入力中の内容はまだ保存していません。保存せずに閉じますか？","入力中の内容",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)e.Cancel=true;};SetupTableHelp();RefreshItems();RefreshAll();ApplyHelp();ResetEntry();ApplyDisplay();ConnectUpdates();
+ }
+ /// <summary>
+ /// Needs tabs to be assigned first; each page is added right away and returned for its builder to
+ /// fill.
+ /// </summary>
+ ButtonPage Tab(string name){ButtonPage page=new ButtonPage(name){BackColor=Theme.Background,Padding=new Padding(16),ToolTipText=name+"の画面です。選ぶと、この画面に切り替わります。"};tabs.TabPages.Add(page);return page;}
+ /// <summary>
+ /// status is created only after the pages are built, so calls made while building are ignored.
+ /// </summary>
+ void SetStatus(string text){if(status!=null)status.Text=text;}
+ void Error(Exception ex){MessageBox.Show(this,ex.Message,"確認してください",MessageBoxButtons.OK,MessageBoxIcon.Information);}
+ /// <summary>
+ /// Any exception from the action is shown as an information dialog and is not rethrown.
+ /// </summary>
+ void Safe(Action action){try{action();}catch(Exception ex){Error(ex);}}
+ void Help(string title,string text){tips.ShowNow(this,title,text,true);}
+ void AttachHelp(Control target,string title,string text){tips.SetToolTip(target,title,text);target.AccessibleDescription=text;}
+ /// <summary>
+ /// Each button is kept in helpButtons so ApplyHelp can hide it when help is off. TabStop is false
+ /// so keyboard focus skips it.
+ /// </summary>
+ Button MakeHelpButton(string title,string text){SoftButton button=new SoftButton{Text="i",Width=29,Height=29,FlatStyle=FlatStyle.Flat,BackColor=Theme.Pale,ForeColor=Theme.Accent,Cursor=Cursors.Hand,Margin=new Padding(8,4,0,4)};button.FlatAppearance.BorderSize=0;button.AccessibleName=title+"の説明";button.Cursor=Cursors.Help;button.TabStop=false;helpButtons.Add(button);tips.SetToolTip(button,title+"\n"+text);return button;}
+ /// <summary>
+ /// helpMode uses index 0 for ON and 1 for OFF, and is skipped while it is null or has no items.
+ /// Cell tooltips are switched off on every grid, nested ones included, whatever the setting.
+ /// </summary>
+ void ApplyHelp(){bool on=store.Settings.HelpEnabled;tips.Active=on;foreach(Button button in helpButtons)button.Visible=on;helpSwitch.Text="説明の小窓："+(on?"ON":"OFF");helpSwitch.BackColor=on?Theme.Pale:Color.White;helpSwitch.ForeColor=on?Theme.Accent:Theme.Muted;if(helpMode!=null && helpMode.Items.Count>0)helpMode.SelectedIndex=on?0:1;foreach(DataGridView grid in AllControls(this).OfType<DataGridView>())grid.ShowCellToolTips=false;}
+ /// <summary>
+ /// A null text gives a plain heading with no popup and no help button.
+ /// </summary>
+ FlowLayoutPanel Heading(string title,string text){FlowLayoutPanel panel=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,WrapContents=false,Margin=new Padding(0,0,0,12)};Label lab=Theme.Label(title,15,true);panel.Controls.Add(lab);if(text!=null){AttachHelp(lab,title,text);panel.Controls.Add(MakeHelpButton(title,text));}return panel;}
+ /// <summary>
+ /// Three columns: 120 px labels, a middle column that takes the remaining width, and a 38 px last
+ /// column.
+ /// </summary>
+ TableLayoutPanel FormTable(){TableLayoutPanel t=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=3};t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,120));t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,38));return t;}
+ void BuildBackupSettings(ButtonPage tab){
+  // The listed contents include the license only when licensing is required.
+  TableLayoutPanel panel=Vertical();Stack(panel,Heading("大切な記録を、アプリの外にも保存","通常どおりアプリを閉じる時に、保存済みの記録・項目・予算・表示設定"+(Licensing.Required?"・ライセンス":"")+"をまとめて保存します。入力途中の内容とAI接続用キーは含みません。停電や強制終了時は実行できないため、必要な時は「今すぐバックアップ」も使ってください。"),false);
+  Label hint=Theme.Label("終了時に「最終バックアップ.json」を更新し、日付付きのファイルも残します。\nアプリを削除しても残るよう、保存先はアプリのフォルダーの外にしてください。",11,false);hint.MaximumSize=new Size(980,0);Stack(panel,hint,false);
+  TableLayoutPanel form=FormTable();form.MaximumSize=new Size(1000,0);
+  // Index 0 is ON and index 1 is OFF; the backup button and SaveBackupSettings compare against
+  // this order.
+  backupMode=Theme.Combo();FillCombo(backupMode,new[]{"ON：終了時に保存","OFF：手動で保存"},store.Settings.AutoBackupEnabled?"ON：終了時に保存":"OFF：手動で保存");Field(form,"自動バックアップ",RadioChoices(backupMode,null,false),"ONは通常終了時に、最後に保存した内容をバックアップします。OFFでも「今すぐバックアップ」は使えます。選んだ後に「バックアップ設定を保存」を押します。",62);
+  backupDirectory=ActivationWindow.Box(62,true);backupDirectory.ScrollBars=ScrollBars.None;backupDirectory.Text=BackupService.DirectoryFor(store);backupDirectory.AccessibleName="バックアップ先フォルダー";Field(form,"保存先",backupDirectory,"保存する場所です。標準はドキュメント内のDorriTro／家計簿バックアップです。外付けドライブを選ぶ場合は、アプリを閉じる時も接続しておきます。",78);
+  Stack(panel,form,false);
+  // Starts in the Documents folder when the current text is not an existing folder. The choice
+  // only changes the text box, in the form returned by ValidateDirectory, and is kept only after
+  // saving.
+  Button choose=Theme.Button("保存先を選ぶ",false);choose.Click+=delegate{Safe(delegate{using(var dialog=new FolderBrowserDialog{Description="アプリのフォルダーの外に、バックアップ先を選んでください。",SelectedPath=Directory.Exists(backupDirectory.Text)?backupDirectory.Text:Environment.GetFolderPath(Environment.SpecialFolder.Personal),ShowNewFolderButton=true}){if(dialog.ShowDialog(this)==DialogResult.OK)backupDirectory.Text=BackupService.ValidateDirectory(store,dialog.SelectedPath);}});};
+  Button useStandard=Theme.Button("標準の保存先に戻す",false);useStandard.Click+=delegate{backupDirectory.Text=BackupService.DefaultDirectory;};
+  Button save=Theme.Button("バックアップ設定を保存",true);save.Click+=delegate{SaveBackupSettings();};
+  // Refuses while the folder text or the ON/OFF choice differs from the saved settings, so a
+  // manual backup always goes to the saved folder. The path it returns is shown in the status bar.
+  Button now=Theme.Button("今すぐバックアップ",true);now.Click+=delegate{Safe(delegate{if(backupDirectory.Text!=BackupService.DirectoryFor(store) || backupMode.SelectedIndex!=(store.Settings.AutoBackupEnabled?0:1))throw new InvalidOperationException("変更した保存先・ON／OFFを先に「バックアップ設定を保存」で確定してください。");string path=BackupService.Automatic(store);RefreshBackupState();SetStatus("バックアップを保存しました："+path);});};
+  Button custom=Theme.Button("名前を付けて保存",false);custom.Click+=delegate{Backup();};
+  Button restore=Theme.Button("バックアップから復元",false);restore.Click+=delegate{Restore();};
+  Stack(panel,Actions(choose,useStandard),false);Stack(panel,Actions(save),false);
+  backupState=Theme.Label("",11,false);backupState.MaximumSize=new Size(970,0);Stack(panel,backupState,false);
+  Label warning=Theme.Label("保存先の変更は保存ボタンで確定します。日付付きの過去分は自動削除しません。\nバックアップは暗号化していません。共用PCなどでは、自分だけが開ける場所で保管してください。",10,false);warning.MaximumSize=new Size(970,0);Stack(panel,warning,false);
+  // The panel fills the page and the backup buttons sit in an auto-sized row under it. The state
+  // label exists by now, so the refresh fills it.
+  FlowLayoutPanel actions=Actions(now,custom,restore);TableLayoutPanel page=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2};page.RowStyles.Add(new RowStyle(SizeType.Percent,100));page.RowStyles.Add(new RowStyle(SizeType.AutoSize));page.Controls.Add(panel,0,0);page.Controls.Add(actions,0,1);tab.Controls.Add(page);RefreshBackupState();
+ }
+ /// <summary>
+ /// The folder is validated and checked before anything changes. The settings are snapshotted as
+ /// JSON so a failed save can restore them and rethrow the error to Safe. The text box shows the
+ /// validated folder only after the save succeeds.
+ /// </summary>
+ void SaveBackupSettings(){Safe(delegate{string directory=BackupService.ValidateDirectory(store,backupDirectory.Text);BackupService.CheckDirectory(store,directory);string before=Json.Write(store.Settings);try{store.Settings.BackupDirectory=directory;store.Settings.AutoBackupEnabled=backupMode.SelectedIndex==0;store.SaveSettings(false);}catch{store.Settings=Json.Read<Preferences>(before);throw;}backupDirectory.Text=directory;RefreshBackupState();SetStatus("バックアップ設定を保存しました。");});}
+ /// <summary>
+ /// Returns at once until the label exists. A blank last-backup time shows a "none yet" line, and a
+ /// null path shows an empty line.
+ /// </summary>
+ void RefreshBackupState(){if(backupState==null)return;backupState.Text="保存済みの設定：終了時の自動バックアップ "+(store.Settings.AutoBackupEnabled?"ON":"OFF")+"\n最終保存："+(string.IsNullOrWhiteSpace(store.Settings.LastBackupAt)?"まだありません":store.Settings.LastBackupAt)+"\n"+(store.Settings.LastBackupPath??"");}
+ void BuildLicenseSettings(ButtonPage tab){
+  // Builds without licensing get the information page instead.
+  if(!Licensing.Required){BuildLicenseFreeInfo(tab);return;}
+  TableLayoutPanel panel=Vertical();Stack(panel,Heading("ライセンスと、入れ直す時の案内","1ライセンスにつき1台のPCで使えます。同じPCでの再インストールでは、以前の認証ファイルまたはライセンス付きバックアップを再利用できます。PC交換時は販売元へ再発行をご依頼ください。"),false);
+  // The label is created before the refresh, because RefreshLicenseState does nothing while it is
+  // null.
+  licenseState=Theme.Label("",13,true);licenseState.MaximumSize=new Size(980,0);Stack(panel,licenseState,false);RefreshLicenseState();
+  TextBox machine=ActivationWindow.Box(68,true);machine.Text=Licensing.MachineId;machine.AccessibleName="このPCの番号";Stack(panel,Theme.Label("このPCの番号",11,true),false);Stack(panel,machine,false);
+  Button copy=Theme.Button("ライセンス番号をコピー",false);copy.Click+=delegate{Safe(delegate{Clipboard.SetText(Licensing.Current(store).LicenseNumber);});};
+  // Copies the text of the license file at Licensing.PathFor into the chosen file through
+  // AtomicWrite. The default file name is the license number.
+  Button export=Theme.Button("認証ファイルを保存",true);export.Click+=delegate{Safe(delegate{using(var dialog=new SaveFileDialog{Filter="ライセンス|*.cclicense",FileName=Licensing.Current(store).LicenseNumber+".cclicense"}){if(dialog.ShowDialog(this)==DialogResult.OK)LedgerStore.AtomicWrite(dialog.FileName,File.ReadAllText(Licensing.PathFor(store),Encoding.UTF8));}});};
+  Button readme=Theme.Button("はじめにお読みくださいを開く",false);readme.Click+=delegate{Safe(delegate{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(ProductRuntime.Root,"はじめにお読みください.txt")){UseShellExecute=true});});};
+  Stack(panel,Actions(copy,export,readme),false);Label recover=Theme.Label("アプリを誤って削除した場合\n① 購入したアプリを入れ直します。\n② 最初の画面で「バックアップから戻して開く」を押します。\n③ 同じPC用ライセンスを含むバックアップを選ぶと、認証と家計簿を戻せます。\n\nバックアップがない場合、認証ファイルでアプリは使えますが、削除された記録は戻せません。\nPCの交換やWindowsの入れ直しでPC番号が変わった時は、購入時の番号を販売元へ伝えてください。\n\nバックアップにAIの接続用キーは含めません。必要な時に設定し直してください。",11,false);recover.MaximumSize=new Size(970,0);Stack(panel,recover,false);tab.Controls.Add(panel);
+ }
+ /// <summary>
+ /// The backup button selects index 5 of settingsTabs, so reordering the settings pages changes
+ /// where it lands.
+ /// </summary>
+ void BuildLicenseFreeInfo(ButtonPage tab){TableLayoutPanel panel=Vertical();Stack(panel,Heading("はじめの一冊 — 認証なし版","この版はライセンス番号の入力やPC認証を行わずに使えます。起動してそのまま記録を始められます。"),false);Stack(panel,Theme.Label("ライセンス番号：不要 ／ PC認証：不要",13,true),false);Label note=Theme.Label("入力・履歴・集計・比較・予算・PDF取込・自動バックアップを使えます。\n\nアプリを入れ直した時は「設定 → バックアップ → バックアップから復元」で記録を戻します。\n復元にも認証ファイルは必要ありません。\n\n通常の記録はアプリと同じ場所のdataフォルダーに保存します。\nアプリを誤って削除した場合に備え、バックアップ先はアプリのフォルダーの外に設定してください。\n\nAI仕分けは任意です。使う場合はインターネット接続とAPIキーの設定が必要です。\nバックアップにAIの接続用キーは含めません。必要な時に設定し直してください。",11,false);note.MaximumSize=new Size(970,0);Stack(panel,note,false);Button backup=Theme.Button("バックアップの設定へ",true);backup.Click+=delegate{settingsTabs.SelectedIndex=5;};Button readme=Theme.Button("はじめにお読みくださいを開く",false);readme.Click+=delegate{Safe(delegate{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(ProductRuntime.Root,"はじめにお読みください.txt")){UseShellExecute=true});});};Stack(panel,Actions(backup,readme),false);tab.Controls.Add(panel);}
+ /// <summary>
+ /// A policy of "free_perpetual" shows free permanent use. Otherwise an empty ValidUntil shows no
+ /// expiry, and any other value shows that date. Any issuer other than "MotherSystem" is shown as
+ /// the older individual issue.
+ /// </summary>
+ void RefreshLicenseState(){if(licenseState==null)return;LicensePayload license=Licensing.Current(store);licenseState.Text="認証済み ／ "+(license.UsagePolicy=="free_perpetual"?"無料・永久利用":string.IsNullOrEmpty(license.ValidUntil)?"1台用・使用期限なし":"利用期限："+license.ValidUntil)+"\n発行元："+(license.Issuer=="MotherSystem"?"MotherSystem":"旧版の個別発行")+"\nシリアル番号："+license.LicenseNumber;}
+ /// <summary>
+ /// Copies restored settings back into every control. Text size is found by its place in the list,
+ /// so 115 gives index 2. Fiscal month 4 gives index 3. Setting helpSwitch.Checked to a new value
+ /// raises its handler, which saves the settings again. ApplyDisplay runs last so the display
+ /// follows the updated controls.
+ /// </summary>
+ void SyncRestoredSettings(){RefreshLicenseState();displayText.SelectedIndex=Array.IndexOf(new[]{100,110,115,130,150},store.Settings.TextPercent);displayContrast.SelectedIndex=store.Settings.ClearContrast?1:0;fiscalStart.SelectedIndex=store.Settings.FiscalStartMonth-1;windowMode.SelectedIndex=store.Settings.LockWindowSize?0:1;helpSwitch.Checked=store.Settings.HelpEnabled;backupMode.SelectedIndex=store.Settings.AutoBackupEnabled?0:1;backupDirectory.Text=BackupService.DirectoryFor(store);RefreshBackupState();model.Text=store.Settings.Model;ApplyDisplay();}
+ /// <summary>
+ /// base.OnFormClosing raises FormClosing, so the unsaved-input prompt can cancel first and no
+ /// backup is made then. If the backup fails, No is the default button: Enter keeps the window
+ /// open, and only Yes closes it without a backup.
+ /// </summary>
+ protected override void OnFormClosing(FormClosingEventArgs e){base.OnFormClosing(e);if(e.Cancel || !store.Settings.AutoBackupEnabled)return;try{BackupService.Automatic(store);}catch(Exception ex){if(MessageBox.Show(this,"自動バックアップを保存できませんでした。\n\n"+ex.Message+"\n\n家計簿の保存済みデータは残っています。保存先を確認する場合は「いいえ」でアプリに戻れます。\nバックアップなしで終了しますか？","バックアップの保存を確認",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)e.Cancel=true;}}
+}
 }
