@@ -42,8 +42,8 @@ namespace HouseholdLedger {
    // request.
    System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
    using(var http=new HttpClient()){http.Timeout=TimeSpan.FromSeconds(60);http.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",key);
-    using(var content_=new StringContent(Json.Write(Request(model,content,merchant,categories)),Encoding.UTF8,"application/json")){
-     using(var response=await http.PostAsync("https://api.openai.com/v1/responses",content_)){
+    using(var body=new StringContent(Json.Write(Request(model,content,merchant,categories)),Encoding.UTF8,"application/json")){
+     using(var response=await http.PostAsync("https://api.openai.com/v1/responses",body)){
       if(!response.IsSuccessStatusCode){
        // A 401 points to the key, 429 to balance or usage limits, 400 and 404 to the model name or
        // settings, and any other status to retrying later; the thrown message also states that

@@ -431,12 +431,12 @@ namespace HouseholdLedger
         public static BackupPayload Read(string path)
         {
             var raw = File.ReadAllText(path, Encoding.UTF8);
-            var object_ = Json.Serializer().DeserializeObject(raw) as Dictionary<string, object>;
-            if (object_ == null) throw new InvalidDataException("バックアップの形式を確認してください。");
-            if (!object_.ContainsKey("Format")) return new BackupPayload { Data = LedgerStore.LoadData(path) };
+            var root = Json.Serializer().DeserializeObject(raw) as Dictionary<string, object>;
+            if (root == null) throw new InvalidDataException("バックアップの形式を確認してください。");
+            if (!root.ContainsKey("Format")) return new BackupPayload { Data = LedgerStore.LoadData(path) };
             var file = Json.Read<BackupFile>(raw);
-            if (file == null || file.Format != Format || file.Version != 1 || file.Payload == null || !object_.ContainsKey("Payload") ||
-                file.Checksum != Licensing.Hash(Encoding.UTF8.GetBytes(Json.Write(object_["Payload"]))))
+            if (file == null || file.Format != Format || file.Version != 1 || file.Payload == null || !root.ContainsKey("Payload") ||
+                file.Checksum != Licensing.Hash(Encoding.UTF8.GetBytes(Json.Write(root["Payload"]))))
                 throw new InvalidDataException("バックアップが破損しているか、対応していない形式です。別の日のファイルを選んでください。");
             LedgerStore.Validate(file.Payload.Data);
             // Preferences from a backup are sanitised before being range-checked.

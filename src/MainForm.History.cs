@@ -39,9 +39,9 @@ namespace HouseholdLedger
             FillCombo(filterCategory, new[] { "すべて" }.Concat(historyPast ? store.Data.HistoricalItems.Select(i => i.Name) : store.Data.Categories), null);
             FillCombo(filterPayment, new[] { "すべて" }.Concat(store.Data.Payments.Select(p => p.Name)), null);
             FillCombo(filterGroup, new[] { "すべて" }.Concat(LedgerStore.PaymentGroups), null);
-            FillCombo(rCategory, new[] { "すべて" }.Concat(reportPast ? store.Data.HistoricalItems.Select(i => i.Name) : store.Data.Categories), null);
-            FillCombo(rPayment, new[] { "すべて" }.Concat(store.Data.Payments.Select(p => p.Name)), null);
-            FillCombo(rGroup, new[] { "すべて" }.Concat(LedgerStore.PaymentGroups), null);
+            FillCombo(reportCategory, new[] { "すべて" }.Concat(reportPast ? store.Data.HistoricalItems.Select(i => i.Name) : store.Data.Categories), null);
+            FillCombo(reportPayment, new[] { "すべて" }.Concat(store.Data.Payments.Select(p => p.Name)), null);
+            FillCombo(reportGroup, new[] { "すべて" }.Concat(LedgerStore.PaymentGroups), null);
             FillCombo(budgetCategory, new[] { "全体" }.Concat(store.Data.Categories), null);
             categoriesList.Items.Clear();
             categoriesList.Items.AddRange(store.Data.Categories.Cast<object>().ToArray());
@@ -69,7 +69,7 @@ namespace HouseholdLedger
         /// </summary>
         private void RefreshYears()
         {
-            string y = Pick(year), ry = Pick(rYear);
+            string y = Pick(year), ry = Pick(reportYear);
             // The list covers the 11 years from five years ago to five years ahead. It also adds
             // every expense's year and the year before it, plus the years that historical amounts
             // span. `End` is treated as exclusive: an `End` of 1 January gives the previous year.
@@ -81,7 +81,7 @@ namespace HouseholdLedger
                 .Concat(store.Data.HistoricalAmounts.Select(a => a.End.AddDays(-1).Year))
                 .Distinct().OrderByDescending(v => v).Select(v => v.ToString()).ToList();
             FillCombo(year, years, string.IsNullOrEmpty(y) ? DateTime.Today.Year.ToString() : y);
-            FillCombo(rYear, years, string.IsNullOrEmpty(ry) ? DateTime.Today.Year.ToString() : ry);
+            FillCombo(reportYear, years, string.IsNullOrEmpty(ry) ? DateTime.Today.Year.ToString() : ry);
             // With no earlier choice, comparison A defaults to the year of one month ago, so in
             // January it is last year while B is this year.
             FillCombo(compareYearA, years, string.IsNullOrEmpty(Pick(compareYearA)) ? DateTime.Today.AddMonths(-1).Year.ToString() : Pick(compareYearA));
@@ -125,7 +125,7 @@ namespace HouseholdLedger
             FillCombo(m, new[] { "年全体" }.Concat(Enumerable.Range(1, 12).Select(n => n + "月")), DateTime.Today.Month + "月");
             // `ReadFilter` and the refresh methods find these controls only through the fields
             // assigned here, so each page's bar must be built before its refresh runs.
-            if (reporting) { rYear = y; rMonth = m; rCategory = cat; rGroup = group; rPayment = pay; rSearch = box; }
+            if (reporting) { reportYear = y; reportMonth = m; reportCategory = cat; reportGroup = group; reportPayment = pay; reportSearch = box; }
             else { year = y; month = m; filterCategory = cat; filterGroup = group; filterPayment = pay; search = box; }
             EventHandler change = delegate { if (!loading) { if (reporting) RefreshReport(); else RefreshRecords(); } };
             foreach (var c in new[] { y, m, cat, group, pay }) c.SelectedIndexChanged += change;
@@ -138,18 +138,18 @@ namespace HouseholdLedger
         /// </summary>
         private Filter ReadFilter(bool reporting)
         {
-            var yearCombo = reporting ? rYear : year;
-            var monthCombo = reporting ? rMonth : month;
+            var yearCombo = reporting ? reportYear : year;
+            var monthCombo = reporting ? reportMonth : month;
             int current = DateTime.Today.Year;
             int.TryParse(Pick(yearCombo), out current);
             return new Filter
             {
                 Year = current,
                 Month = Math.Max(0, monthCombo.SelectedIndex),
-                Category = Pick(reporting ? rCategory : filterCategory),
-                Payment = Pick(reporting ? rPayment : filterPayment),
-                Group = Pick(reporting ? rGroup : filterGroup),
-                Search = (reporting ? rSearch : search).Text
+                Category = Pick(reporting ? reportCategory : filterCategory),
+                Payment = Pick(reporting ? reportPayment : filterPayment),
+                Group = Pick(reporting ? reportGroup : filterGroup),
+                Search = (reporting ? reportSearch : search).Text
             };
         }
 

@@ -32,8 +32,8 @@ namespace HouseholdLedger
         private Button saveEntry, aiButton, historicalMatches;
         private readonly Timer historyTimer = new Timer { Interval = 400 };
         /// <summary>
-        /// Id of the record being edited in the entry form; the code shown never reads or writes
-        /// it.
+        /// Id of the record being edited in the entry form, or null while a new record is entered;
+        /// SaveExpense updates that record instead of adding one.
         /// </summary>
         private string editingId;
         /// <summary>
@@ -55,8 +55,8 @@ namespace HouseholdLedger
 
         // 履歴タブ
         private ComboBox year, month, filterCategory, filterPayment, filterGroup, grouping;
-        private ComboBox rYear, rMonth, rCategory, rPayment, rGroup;
-        private TextBox search, rSearch;
+        private ComboBox reportYear, reportMonth, reportCategory, reportPayment, reportGroup;
+        private TextBox search, reportSearch;
         private DataGridView records, summary;
         private Label historyTotal, reportTitle, reportTotal, reportCount, reportBudget;
         private Donut donut;
@@ -262,8 +262,8 @@ namespace HouseholdLedger
         private void SyncSourceFilters(bool history)
         {
             bool past = history ? historyPast : reportPast;
-            ComboBox cat = history ? filterCategory : rCategory, pay = history ? filterPayment : rPayment, grp = history ? filterGroup : rGroup;
-            ComboBox m = history ? month : rMonth; TextBox keyword = history ? search : rSearch;
+            ComboBox cat = history ? filterCategory : reportCategory, pay = history ? filterPayment : reportPayment, grp = history ? filterGroup : reportGroup;
+            ComboBox m = history ? month : reportMonth; TextBox keyword = history ? search : reportSearch;
             // The category filter lists past comparison items in past mode and spending categories
             // in daily mode, and always starts on "すべて" (all).
             FillCombo(cat, new[] { "すべて" }.Concat(past ? store.Data.HistoricalItems.Select(i => i.Name) : (IEnumerable<string>)store.Data.Categories), "すべて");
@@ -335,11 +335,11 @@ namespace HouseholdLedger
             historyPast = true; reportPast = true; historyPastChoice.Checked = true; reportPastChoice.Checked = true;
             SyncSourceFilters(true); SyncSourceFilters(false);
             if (saved == null) return;
-            year.SelectedItem = saved.Begin.Year.ToString(); rYear.SelectedItem = saved.Begin.Year.ToString();
+            year.SelectedItem = saved.Begin.Year.ToString(); reportYear.SelectedItem = saved.Begin.Year.ToString();
             // Month index 0 is the whole-period choice, so month n sits at index n. For example,
             // an entry beginning in July selects 7, and a 12-month entry selects 0.
-            month.SelectedIndex = saved.Months == 12 ? 0 : saved.Begin.Month; rMonth.SelectedIndex = saved.Months == 12 ? 0 : saved.Begin.Month;
-            search.Clear(); rSearch.Clear();
+            month.SelectedIndex = saved.Months == 12 ? 0 : saved.Begin.Month; reportMonth.SelectedIndex = saved.Months == 12 ? 0 : saved.Begin.Month;
+            search.Clear(); reportSearch.Clear();
         }
         private void SelectPastForEdit()
         {

@@ -21,7 +21,7 @@ namespace HouseholdLedger
         private void RefreshReport()
         {
             // Returns quietly until the summary grid, grouping box and a filled year list exist.
-            if (summary == null || rYear == null || rYear.Items.Count == 0 || grouping == null) return;
+            if (summary == null || reportYear == null || reportYear.Items.Count == 0 || grouping == null) return;
             // The past-report mode has its own renderer and skips everything below.
             if (reportPast) { RenderPastReport(); return; }
             donut.EmptyText = null; donut.EmptyCaption = null;

@@ -132,9 +132,9 @@ public class PastAmountTests
         var file = Path.Combine(ui.Folder, "past.csv"); ui.Answers.Enqueue(file); ui.Click("表示中の記録をCSV保存");
         Assert.Equal("\"2023年5月\",\"2023-05-01\",\"1\",\"電気代\",\"7000\",\"夏前\"", File.ReadAllLines(file)[1]);
         ui.Tab("集計・グラフ"); ui.Get<RadioButton>("reportPastChoice").Checked = true; Ui.Pump();
-        Ui.Choose(ui.Get<ComboBox>("rYear"), "2023"); Ui.Choose(ui.Get<ComboBox>("rMonth"), "5月");
+        Ui.Choose(ui.Get<ComboBox>("reportYear"), "2023"); Ui.Choose(ui.Get<ComboBox>("reportMonth"), "5月");
         Assert.Equal("7,000 円", ui.Get<Label>("reportTotal").Text); Assert.Equal("対象外（過去入力）", ui.Get<Label>("reportBudget").Text);
-        Ui.Choose(ui.Get<ComboBox>("rMonth"), "年度全体");
+        Ui.Choose(ui.Get<ComboBox>("reportMonth"), "年度全体");
         Assert.Equal("55,000 円", ui.Get<Label>("reportTotal").Text); Assert.Contains("対象期間へ分割できない年額 1件", ui.Get<Label>("reportTitle").Text);
         Assert.Equal("● 水道代", ui.Get<DataGridView>("summary").Rows[0].Cells[0].Value);
     }

@@ -27,9 +27,9 @@ public class ReportTests
         Ui.Choose(ui.Get<ComboBox>("grouping"), "支払いの種類");
         Assert.Equal(new[] { "● 現金", "● ポイント" }, summary.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value));
         Ui.Choose(ui.Get<ComboBox>("grouping"), "店名"); Assert.Equal("● みどりスーパー", summary.Rows[0].Cells[0].Value);
-        Ui.Choose(ui.Get<ComboBox>("grouping"), "支払い方法"); Ui.Choose(ui.Get<ComboBox>("rPayment"), "ポイント");
+        Ui.Choose(ui.Get<ComboBox>("grouping"), "支払い方法"); Ui.Choose(ui.Get<ComboBox>("reportPayment"), "ポイント");
         Assert.Equal("200 円", ui.Get<Label>("reportTotal").Text);
-        Ui.Choose(ui.Get<ComboBox>("rMonth"), "年全体"); Assert.Equal("月を選ぶと表示", ui.Get<Label>("reportBudget").Text);
+        Ui.Choose(ui.Get<ComboBox>("reportMonth"), "年全体"); Assert.Equal("月を選ぶと表示", ui.Get<Label>("reportBudget").Text);
     }
 
     [Fact]
