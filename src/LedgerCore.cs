@@ -110,7 +110,7 @@ namespace HouseholdLedger
         public string LastUpdateCheck { get; set; }
         public string LastUpdateStatus { get; set; }
 
-        public Preferences() { HelpEnabled = true; Model = "gpt-5-mini"; TextPercent = 110; FiscalStartMonth = 1; LockWindowSize = true; AutoBackupEnabled = true; UpdateManifestUrl = "https://updates.example/software-updates/household-ledger/serial-free/latest.json"; }
+        public Preferences() { HelpEnabled = true; Model = "gpt-5-mini"; TextPercent = 110; FiscalStartMonth = 1; LockWindowSize = true; AutoBackupEnabled = true; UpdateManifestUrl = MotherProductKeys.DefaultFeed; }
         /// <summary>
         /// Decrypts the stored key with DPAPI for the current Windows user and returns "" when none
         /// is set. Any failure, such as data encrypted under another user or a corrupt value,

@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form
         UpdateTransaction.Validate(job);
         Enabled = false;
         // The health report is written atomically and includes the job token and this process id.
-        ReleaseProtocol.Atomic(Path.Combine(job.JobFolder, "health.json"), UpdateJson.Write(new HealthReport { Version = "1.3.0", Product = "household-ledger", Edition = "serial-free", Token = job.Token, Pid = Process.GetCurrentProcess().Id, Shown = true }));
+        ReleaseProtocol.Atomic(Path.Combine(job.JobFolder, "health.json"), UpdateJson.Write(new HealthReport { Version = ProductBuild.Version, Product = ProductBuild.ProductId, Edition = ProductBuild.Edition, Token = job.Token, Pid = Process.GetCurrentProcess().Id, Shown = true }));
         // The updater answers with result.json: the form stays disabled until WaitForHelper reads
         // it, then re-enables itself on success or closes.
         _ = WaitForHelper(job, null, null, false);

@@ -362,7 +362,7 @@ namespace HouseholdLedger
                     throw;
                 }
                 // The log records only whether a URL is registered, never the URL itself.
-                ReleaseProtocol.Log(ProductRuntime.Root, "配信先設定", "1.3.0", "", value.Length == 0 ? "未設定" : "登録済み", "");
+                ReleaseProtocol.Log(ProductRuntime.Root, "配信先設定", ProductBuild.Version, "", value.Length == 0 ? "未設定" : "登録済み", "");
                 RefreshUpdateState();
             });
             var check = Theme.Button("更新を確認", true);

@@ -17,9 +17,9 @@ namespace HouseholdLedger {
     public sealed partial class MainForm : Form {
         /// <summary>
         /// Runs one update check: it reads the notice at the configured URL, verifies its signature
-        /// and product identity, compares its version with 1.3.0, asks the user, downloads the
-        /// package and passes it to PrepareLocalUpdate. The startup flag only decides whether
-        /// dialogs appear; on startup, outcomes go only to the status line and the log.
+        /// and product identity, compares its version with ProductBuild.Version, asks the user,
+        /// downloads the package and passes it to PrepareLocalUpdate. The startup flag only decides
+        /// whether dialogs appear; on startup, outcomes go only to the status line and the log.
         /// </summary>
         private async Task CheckUpdate(bool startup) {
             // Returns silently while another check or preparation holds updateBusy, or when the
@@ -28,7 +28,7 @@ namespace HouseholdLedger {
             string url = EffectiveUpdateUrl ?? "";
             if (url.Length == 0) {
                 UpdateStatus("配信先未設定のため、インターネットでの確認はまだ行っていません。");
-                ReleaseProtocol.Log(ProductRuntime.Root, "更新確認", "1.3.0", "", "配信先未設定", "");
+                ReleaseProtocol.Log(ProductRuntime.Root, "更新確認", ProductBuild.Version, "", "配信先未設定", "");
                 if (!startup) Help("更新先が未設定です", "インターネットにつながっていても、更新ファイルを置く配信先URLがないと確認できません。提供元の配信先を登録するか、署名付きZIPを選んでください。");
                 return;
             }
@@ -37,7 +37,7 @@ namespace HouseholdLedger {
                 // Checked inside the try, so a rejected URL is logged and reported by the general
                 // catch below.
                 if (!ReleaseProtocol.ValidHttps(url)) throw new InvalidDataException("更新配信先を確認してください。");
-                ReleaseProtocol.Log(ProductRuntime.Root, startup ? "起動時の確認" : "手動確認", "1.3.0", "", "開始", "");
+                ReleaseProtocol.Log(ProductRuntime.Root, startup ? "起動時の確認" : "手動確認", ProductBuild.Version, "", "開始", "");
                 // The |= adds TLS 1.2 to the protocols already enabled instead of replacing them,
                 // since .NET Framework 4.5 does not enable it by default.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
@@ -53,21 +53,21 @@ namespace HouseholdLedger {
                     string json = await client.GetStringAsync(url);
                     // The notice is used only after Verify checks it against the embedded RSA
                     // public key and deserializes it; any mismatch throws.
-                    ProductOffer offer = ReleaseProtocol.Verify<ProductOffer>(json, "<RSAKeyValue><Modulus>88Tkb1t/8/LUohpE5Y+EmvHVvistX4w59t4i9F+tDbVf6ol37GHsm2u9nEX4+p1Tkk/tnvU0N3NNBebVbRmg7AtJW185Q9vstAsEStz7o/El1iAGd0P9sEN53PqH8ewaKMxahbaJGNwethqSvYyLuLWgN2VrJ3ovsVJDLnFyBXsZ/HkhNcJgqyUh16UFNvbT+VTthT+AsYtlmt18nyMDOIkmQpKOpI6u2EBbKNT+50MQffzsLRUnGNk97LA1yChN17dtFXU/kV9W+yK3BWgCfMKEtLR81jwx7zrAa2hWc0Zn87yngkTojoxvBswJvz2vOg6aDysJry4vYGCnma5jegm6qKHR5blUNh4jLnuR2qn45t1JWfzX0JVd+/ePtMeGF19HXuMZbUDgQozlj6xUMpIc7PSUbHIh5O5i6K/hVFw4TugWf8oQuuecAna9OUUQ3JMlaLvniLPAVo4G3dSRRKzGwQ/egQAbPoDvinp5npL2I2RfDv0y6XjUFBbBj1mp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                    ProductOffer offer = ReleaseProtocol.Verify<ProductOffer>(json, MotherProductKeys.UpdateXml);
                     ReleaseProtocol.Identity(offer.ProductId, offer.Edition, offer.Version);
                     // Version compares component by component as numbers, so 1.10.0 counts as
                     // newer than 1.3.0; a malformed version string throws and is reported as a
                     // failed check.
-                    if (Version.Parse(offer.Version) <= Version.Parse("1.3.0")) {
+                    if (Version.Parse(offer.Version) <= Version.Parse(ProductBuild.Version)) {
                         UpdateStatus("配信中の案内では、現在の版が最新です。");
-                        ReleaseProtocol.Log(ProductRuntime.Root, "更新確認", "1.3.0", offer.Version, "更新なし", "");
+                        ReleaseProtocol.Log(ProductRuntime.Root, "更新確認", ProductBuild.Version, offer.Version, "更新なし", "");
                         if (!startup) Help("アップデート", "配信中の案内では、現在の版 1.3.0 が最新です。");
                         return;
                     }
                     UpdateStatus("新しい版 " + offer.Version + " を利用できます。");
-                    ReleaseProtocol.Log(ProductRuntime.Root, "更新確認", "1.3.0", offer.Version, "更新あり", "");
+                    ReleaseProtocol.Log(ProductRuntime.Root, "更新確認", ProductBuild.Version, offer.Version, "更新あり", "");
                     if (!AskUpdate(offer.Version, offer.Changes)) {
-                        ReleaseProtocol.Log(ProductRuntime.Root, "更新延期", "1.3.0", offer.Version, "今の版を使う", "");
+                        ReleaseProtocol.Log(ProductRuntime.Root, "更新延期", ProductBuild.Version, offer.Version, "今の版を使う", "");
                         return;
                     }
                     // The package limits are checked after consent: the download URL must pass the
@@ -86,7 +86,7 @@ namespace HouseholdLedger {
                             // version is kept.
                             await ReleaseDownload.Fetch(client, offer, zip, progress.Cancellation.Token, progress.Report);
                             progress.Report(75, "取得したZIPの容量と照合値が一致しました");
-                            ReleaseProtocol.Log(ProductRuntime.Root, "取得", "1.3.0", offer.Version, "成功", offer.Sha256);
+                            ReleaseProtocol.Log(ProductRuntime.Root, "取得", ProductBuild.Version, offer.Version, "成功", offer.Sha256);
                         }
                         finally { progress.Finish(); }
                     }
@@ -98,11 +98,11 @@ namespace HouseholdLedger {
             }
             catch (OperationCanceledException) {
                 UpdateStatus("更新の取得を中止しました。現在の版を保持しています。");
-                ReleaseProtocol.Log(ProductRuntime.Root, "取得中止", "1.3.0", "", "現在の版を保持", "");
+                ReleaseProtocol.Log(ProductRuntime.Root, "取得中止", ProductBuild.Version, "", "現在の版を保持", "");
             }
             catch (Exception ex) {
                 UpdateStatus("確認・取得不可：現在の版を使用できます。");
-                ReleaseProtocol.Log(ProductRuntime.Root, "更新確認の結果", "1.3.0", "", "確認不可", ex.GetType().Name);
+                ReleaseProtocol.Log(ProductRuntime.Root, "更新確認の結果", ProductBuild.Version, "", "確認不可", ex.GetType().Name);
                 // Error details are shown only for manual checks.
                 if (!startup) Error(ex);
             }
@@ -127,7 +127,7 @@ namespace HouseholdLedger {
                         // Verification runs on a worker thread so the form stays responsive; the
                         // token is checked only after Prepare returns, so a cancel takes effect
                         // once it has finished and abandons the staged job.
-                        job = await Task.Run(() => UpdateTransaction.Prepare(ProductRuntime.Root, store.Folder, zip, "<RSAKeyValue><Modulus>88Tkb1t/8/LUohpE5Y+EmvHVvistX4w59t4i9F+tDbVf6ol37GHsm2u9nEX4+p1Tkk/tnvU0N3NNBebVbRmg7AtJW185Q9vstAsEStz7o/El1iAGd0P9sEN53PqH8ewaKMxahbaJGNwethqSvYyLuLWgN2VrJ3ovsVJDLnFyBXsZ/HkhNcJgqyUh16UFNvbT+VTthT+AsYtlmt18nyMDOIkmQpKOpI6u2EBbKNT+50MQffzsLRUnGNk97LA1yChN17dtFXU/kV9W+yK3BWgCfMKEtLR81jwx7zrAa2hWc0Zn87yngkTojoxvBswJvz2vOg6aDysJry4vYGCnma5jegm6qKHR5blUNh4jLnuR2qn45t1JWfzX0JVd+/ePtMeGF19HXuMZbUDgQozlj6xUMpIc7PSUbHIh5O5i6K/hVFw4TugWf8oQuuecAna9OUUQ3JMlaLvniLPAVo4G3dSRRKzGwQ/egQAbPoDvinp5npL2I2RfDv0y6XjUFBbBj1mp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"));
+                        job = await Task.Run(() => UpdateTransaction.Prepare(ProductRuntime.Root, store.Folder, zip, MotherProductKeys.UpdateXml));
                         if (progress.Cancellation.IsCancellationRequested) UpdateTransaction.Abandon(job);
                         progress.Cancellation.Token.ThrowIfCancellationRequested();
                         progress.Report(45, "署名・構成・全ファイルの一致を確認しました");
@@ -139,8 +139,8 @@ namespace HouseholdLedger {
                 if (expected != null && expected != job.To) { UpdateTransaction.Abandon(job); throw new InvalidDataException("更新案内とプログラムの版が一致しません。"); }
                 // For a package not yet confirmed, the change notes shown to the user come from
                 // the verified staged folder.
-                if (!alreadyAsked && !AskUpdate(job.To, ReleaseProtocol.VerifyDirectory(job.Stage, "<RSAKeyValue><Modulus>88Tkb1t/8/LUohpE5Y+EmvHVvistX4w59t4i9F+tDbVf6ol37GHsm2u9nEX4+p1Tkk/tnvU0N3NNBebVbRmg7AtJW185Q9vstAsEStz7o/El1iAGd0P9sEN53PqH8ewaKMxahbaJGNwethqSvYyLuLWgN2VrJ3ovsVJDLnFyBXsZ/HkhNcJgqyUh16UFNvbT+VTthT+AsYtlmt18nyMDOIkmQpKOpI6u2EBbKNT+50MQffzsLRUnGNk97LA1yChN17dtFXU/kV9W+yK3BWgCfMKEtLR81jwx7zrAa2hWc0Zn87yngkTojoxvBswJvz2vOg6aDysJry4vYGCnma5jegm6qKHR5blUNh4jLnuR2qn45t1JWfzX0JVd+/ePtMeGF19HXuMZbUDgQozlj6xUMpIc7PSUbHIh5O5i6K/hVFw4TugWf8oQuuecAna9OUUQ3JMlaLvniLPAVo4G3dSRRKzGwQ/egQAbPoDvinp5npL2I2RfDv0y6XjUFBbBj1mp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>").Changes)) {
-                    ReleaseProtocol.Log(ProductRuntime.Root, "更新延期", "1.3.0", job.To, "今の版を使う", "");
+                if (!alreadyAsked && !AskUpdate(job.To, ReleaseProtocol.VerifyDirectory(job.Stage, MotherProductKeys.UpdateXml).Changes)) {
+                    ReleaseProtocol.Log(ProductRuntime.Root, "更新延期", ProductBuild.Version, job.To, "今の版を使う", "");
                     UpdateTransaction.Abandon(job);
                     return;
                 }
@@ -157,7 +157,7 @@ namespace HouseholdLedger {
                 // helper finishes.
                 SaveUpdateDraft();
                 updateClosing = true;
-                ReleaseProtocol.Log(ProductRuntime.Root, "更新開始", "1.3.0", job.To, "入力保護済み", "");
+                ReleaseProtocol.Log(ProductRuntime.Root, "更新開始", ProductBuild.Version, job.To, "入力保護済み", "");
                 FormClosedEventHandler closed = null;
                 // The helper is launched from FormClosed, so runner.exe starts only once the form
                 // has really closed; it receives the quoted job.json path after --job.
@@ -167,12 +167,12 @@ namespace HouseholdLedger {
                 // A FormClosing handler can cancel Close; if the form still exists, every step is
                 // undone: the handler is removed, the flag cleared, the draft file deleted and the
                 // job abandoned.
-                if (!IsDisposed) { FormClosed -= closed; updateClosing = false; var draft = Path.Combine(store.Folder, "更新前の入力.json"); if (File.Exists(draft)) File.Delete(draft); ReleaseProtocol.Log(ProductRuntime.Root, "更新延期", "1.3.0", job.To, "終了を中止", ""); UpdateTransaction.Abandon(job); }
+                if (!IsDisposed) { FormClosed -= closed; updateClosing = false; var draft = Path.Combine(store.Folder, "更新前の入力.json"); if (File.Exists(draft)) File.Delete(draft); ReleaseProtocol.Log(ProductRuntime.Root, "更新延期", ProductBuild.Version, job.To, "終了を中止", ""); UpdateTransaction.Abandon(job); }
             }
             catch (OperationCanceledException) {
-                ReleaseProtocol.Log(ProductRuntime.Root, "更新中止", "1.3.0", "", "現在の版を保持", "");
+                ReleaseProtocol.Log(ProductRuntime.Root, "更新中止", ProductBuild.Version, "", "現在の版を保持", "");
             }
-            catch (Exception ex) { updateClosing = false; ReleaseProtocol.Log(ProductRuntime.Root, "更新の準備", "1.3.0", "", "失敗", ex.GetType().Name); Error(ex); }
+            catch (Exception ex) { updateClosing = false; ReleaseProtocol.Log(ProductRuntime.Root, "更新の準備", ProductBuild.Version, "", "失敗", ex.GetType().Name); Error(ex); }
             finally { updateBusy = false; }
         }
         /// <summary>

@@ -154,7 +154,7 @@ namespace HouseholdLedger {
     }
     public static void Log(string root,string action,string from,string to,string result,string detail=""){
       string dir=StateRoot(root);Directory.CreateDirectory(dir);
-      var row=UpdateJson.Write(new{At=DateTimeOffset.Now.ToString("o"),Product="household-ledger",Edition="serial-free",Action=action,From=from,To=to,Result=result,Detail=detail});
+      var row=UpdateJson.Write(new{At=DateTimeOffset.Now.ToString("o"),Product=ProductBuild.ProductId,Edition=ProductBuild.Edition,Action=action,From=from,To=to,Result=result,Detail=detail});
       // Each call appends one JSON object per line. FileShare.Read lets others read the history
       // while it is being written, and Flush(true) pushes each row to disk.
       using(var fs=new FileStream(Path.Combine(dir,"更新履歴.jsonl"),FileMode.Append,FileAccess.Write,FileShare.Read))using(var sw=new StreamWriter(fs,new UTF8Encoding(false))){sw.WriteLine(row);sw.Flush();fs.Flush(true);}

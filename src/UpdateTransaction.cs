@@ -187,7 +187,7 @@ namespace HouseholdLedger
             string args="--app-root "+ReleaseProtocol.Quote(job.Root)+" --data-dir "+ReleaseProtocol.Quote(job.DataFolder)+" --health-job "+ReleaseProtocol.Quote(Path.Combine(job.JobFolder,"job.json"));
             using(Process p=Process.Start(new ProcessStartInfo(MainPath(job.Root),args){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=job.Root}))
             {job.NewPid=p.Id;job.NewStarted=p.StartTime.ToUniversalTime().ToString("o");Save(job,"Launched");
-             string h=Path.Combine(job.JobFolder,"health.json");for(int i=0;i<160;i++){Thread.Sleep(250);if(File.Exists(h)){HealthReport r=UpdateJson.Read<HealthReport>(File.ReadAllText(h,Encoding.UTF8));if(r!=null&&r.Version==job.To&&r.Product=="household-ledger"&&r.Edition=="serial-free"&&r.Token==job.Token&&r.Pid==job.NewPid&&r.Shown)return true;}if(p.HasExited)return false;}
+             string h=Path.Combine(job.JobFolder,"health.json");for(int i=0;i<160;i++){Thread.Sleep(250);if(File.Exists(h)){HealthReport r=UpdateJson.Read<HealthReport>(File.ReadAllText(h,Encoding.UTF8));if(r!=null&&r.Version==job.To&&r.Product==ProductBuild.ProductId&&r.Edition==ProductBuild.Edition&&r.Token==job.Token&&r.Pid==job.NewPid&&r.Shown)return true;}if(p.HasExited)return false;}
              return false;
             }
         }
