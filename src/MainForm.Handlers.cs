@@ -102,7 +102,7 @@ public sealed partial class MainForm : Form
         {
             if(string.IsNullOrWhiteSpace(content.Text)) throw new InvalidOperationException("AIが判断できるように、購入内容を入力してください。例：洗剤とシャンプー。");
             var key=store.Settings.GetKey();
-            if(string.IsNullOrWhiteSpace(key)) { Help("AIの接続設定が必要です","AI仕分けは、家計簿アプリからインターネット経由でAIへ直接問い合わせる機能です。そのための接続設定が必要です。\r\n\r\nできること：購入内容と店名を見て、登録した使い道（食費・消耗品など）から候補を1つ提案します。判断が難しい場合は、内容の追記や分けての登録を案内します。候補を確認してから記録できます。\r\n\r\nWindows 11にChatGPTのデスクトップ版を入れる必要はありません。OpenAIの接続用キー（APIキー）とインターネット接続が必要です。APIの利用分はChatGPTの利用枠とは別に管理され、費用がかかる場合があります。\r\n\r\n送る情報：その時に入力した購入内容・店名・使い道の一覧。金額・日付・メモ・過去の家計簿全体は送りません。「AIに問い合わせる」を押した時だけ送信します。\r\n\r\n接続しなくても、入力・集計・グラフ・予算管理・履歴からの候補表示は使えます。履歴候補はこのPC内で処理します。\r\n\r\n「設定 → AI接続・データ保存」で接続用キーを設定できます。"); return; }
+            if(string.IsNullOrWhiteSpace(key)) { Help("AIの接続設定が必要です",AiExplanation+"\r\n\r\n「設定 → AI接続・データ保存」で接続用キーを設定できます。"); return; }
             var contentText=content.Text.Trim(); var merchantText=merchant.Text.Trim();
             // Content, merchant and the category list are captured before the await so that the
             // reply can be checked against them afterwards.

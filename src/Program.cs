@@ -12,9 +12,9 @@ public static class Program{
  /// Errors thrown while the message loop runs land here and the app keeps running; they never reach
  /// the catch in Main.
  /// </summary>
- static ThreadExceptionEventHandler h=delegate(object sender,ThreadExceptionEventArgs e){MessageBox.Show("処理を完了できませんでした。\n\n"+e.Exception.Message,"家計簿",MessageBoxButtons.OK,MessageBoxIcon.Error);};
+ static ThreadExceptionEventHandler showThreadException=delegate(object sender,ThreadExceptionEventArgs e){MessageBox.Show("処理を完了できませんでした。\n\n"+e.Exception.Message,"家計簿",MessageBoxButtons.OK,MessageBoxIcon.Error);};
  [STAThread]
- public static int Main(string[] args){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);Application.ThreadException+=h;
+ public static int Main(string[] args){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);Application.ThreadException+=showThreadException;
   // The data folder defaults to a data folder under ProductRuntime.Root; "--data-dir" followed by
   // a path overrides it, the last pair wins, and a trailing flag with no value is ignored because
   // the loop stops one short of the end.
@@ -22,7 +22,7 @@ public static class Program{
   // Closing or cancelling activation returns 0 without opening the ledger; the store is disposed
   // when Run returns or startup fails.
   try{ProductRuntime.ValidateStartup();using(LedgerStore store=new LedgerStore(dir)){if(Licensing.Required&&!Licensing.IsActivated(store))using(ActivationWindow activation=new ActivationWindow(store))if(activation.ShowDialog()!=DialogResult.OK)return 0;
-    MainForm form=new MainForm(store);Application.Run(form);}return 0;}catch(Exception x){MessageBox.Show(x.Message,"家計簿を開けません",MessageBoxButtons.OK,MessageBoxIcon.Error);
+    Application.Run(new MainForm(store));}return 0;}catch(Exception x){MessageBox.Show(x.Message,"家計簿を開けません",MessageBoxButtons.OK,MessageBoxIcon.Error);
   return 1;}}}
 /// <summary>
 /// UiScale is read only when a themed control is created, so changing it affects later controls,
